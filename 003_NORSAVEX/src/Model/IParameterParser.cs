@@ -1,0 +1,7 @@
+namespace NORSAVEX.Model
+{
+    interface IParameterParser
+    {
+        bool Parse(string arg, ref ParameterInfo info);
+    }
+}

@@ -1,0 +1,4 @@
+namespace NORSAVEX.Model
+{
+    public delegate int ZALRARIO_WakeUpComponents(bool enable);
+}

@@ -1,0 +1,42 @@
+/*
+ * Provides an attached boolean that hides an element: true collapses it and false makes it
+ * visible. The default value is true, but WPF does not call the change callback for a default
+ * value. An element without an explicit setting therefore keeps its own Visibility.
+ */
+using System.Windows;
+using System.Windows.Controls;
+
+namespace NORSAVEX.View
+{
+    public static class ButtonHelper
+    {
+        public static bool GetShowButton(DependencyObject obj)
+        {
+            return (bool)obj.GetValue(ShowButtonProperty);
+        }
+
+        public static void SetShowButton(DependencyObject obj, bool value)
+        {
+            obj.SetValue(ShowButtonProperty, value);
+        }
+
+        /// <summary>
+        /// Registered under the name "IsHide", while XAML reaches it through the GetShowButton and
+        /// SetShowButton accessors.
+        /// </summary>
+        public static readonly DependencyProperty ShowButtonProperty =
+            DependencyProperty.RegisterAttached("IsHide", typeof(bool), typeof(ButtonHelper), new PropertyMetadata(true, OnShowButtonChanged));
+
+        /// <summary>
+        /// Targets that are not UIElement are silently ignored.
+        /// </summary>
+        private static void OnShowButtonChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            UIElement element = d as UIElement;
+            if (element != null)
+            {
+                element.Visibility = (bool)e.NewValue ? Visibility.Collapsed : Visibility.Visible;
+            }
+        }
+    }
+}

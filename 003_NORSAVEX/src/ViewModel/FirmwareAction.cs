@@ -1,0 +1,12 @@
+namespace NORSAVEX.ViewModel
+{
+    public enum FirmwareAction
+    {
+        Init = 0,
+        PackagedVersion,
+        InstalledVersion,
+        Install,
+        Finalize,
+        Stage
+    }
+}

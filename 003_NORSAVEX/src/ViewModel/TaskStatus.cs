@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace NORSAVEX.ViewModel
+{
+    public enum TaskStatus
+    {
+        Normal = 0,
+        Warming,
+        Error
+    }
+}

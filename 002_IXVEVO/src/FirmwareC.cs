@@ -1,9 +1,8 @@
 using AdvLogger;
-using IXVEVO.FirmwareInstall;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using FirmwareVersion = IXVEVO.FirmwareInstall.FirmwareVersion;
+using FirmwareVersion = IXVEVO.FirmwareVersion;
 
 namespace IXVEVO
 {

@@ -1,5 +1,4 @@
 using AdvLogger;
-using IXVEVO.FirmwareInstall;
 using System;
 using System.Threading.Tasks;
 

@@ -694,6 +694,24 @@ namespace IXVEVO
         }
     }
     /// <summary>
+    /// A device whose library sets the package version and reads the device's properties.
+    /// </summary>
+    public abstract class IDevice
+    {
+        protected string uid;
+        protected string vid;
+        protected string pid;
+
+        public abstract bool Reset();
+        public abstract bool SetPackageVersion(Version v);
+        public abstract bool SetPowerSensitivity(Version v);
+        public abstract bool GetPackageVersion(ref Version v);
+        public abstract bool CheckUpdateCapacity(ref Version v);
+        public abstract bool SetChassisType(int chassistype);
+        public abstract bool GetChassisType(ref int chassistype);
+    }
+
+    /// <summary>
     /// Subclasses fill the three FirmwareInfo properties through their Read and Install overrides.
     /// CanInstall and OutOfDate then read those values, so they return false until both the
     /// packaged and installed infos are set.
@@ -915,8 +933,8 @@ namespace IXVEVO
             }
             // NOT_FOUND is accepted only on the installed side. A package that reports NOT_FOUND
             // still returns false.
-            bool ret = ((InstalledFirmwareInfo.Result == ZALRARIO_RESULT.ZALRARIO_RESULT_SUCCESS || InstalledFirmwareInfo.Result == ZALRARIO_RESULT.ZALRARIO_RESULT_NOT_FOUND) &&
-                        PackagedFirmwareInfo.Result == ZALRARIO_RESULT.ZALRARIO_RESULT_SUCCESS);
+            bool ret = ((InstalledFirmwareInfo.Result == ZALRARIO_RESULT.SUCCESS || InstalledFirmwareInfo.Result == ZALRARIO_RESULT.NOT_FOUND) &&
+                        PackagedFirmwareInfo.Result == ZALRARIO_RESULT.SUCCESS);
             Global.Log.TraceOut(ret.ToString());
             return ret;
         }
@@ -928,12 +946,12 @@ namespace IXVEVO
         public virtual bool OutOfDate()
         {
             Global.Log.TraceIn();
-            if (PackagedFirmwareInfo == default(FirmwareInfo) || PackagedFirmwareInfo.Result != ZALRARIO_RESULT.ZALRARIO_RESULT_SUCCESS)
+            if (PackagedFirmwareInfo == default(FirmwareInfo) || PackagedFirmwareInfo.Result != ZALRARIO_RESULT.SUCCESS)
             {
                 Global.Log.TraceOut("Packaged firmware unavailable.");
                 return false;
             }
-            if (InstalledFirmwareInfo == default(FirmwareInfo) || InstalledFirmwareInfo.Result != ZALRARIO_RESULT.ZALRARIO_RESULT_SUCCESS)
+            if (InstalledFirmwareInfo == default(FirmwareInfo) || InstalledFirmwareInfo.Result != ZALRARIO_RESULT.SUCCESS)
             {
                 Global.Log.TraceOut("Installed firmware unavailable.");
                 return false;

@@ -1,5 +1,4 @@
 using AdvLogger;
-using IXVEVO.FirmwareInstall;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -101,7 +100,7 @@ namespace IXVEVO
             {
                 foreach (Type cls in dllInterface.GetTypes())
                 {
-                    foreach (Type e in cls.GetInterfaces())
+                    foreach (Type e in cls.GetInterfaces().OrderByDescending(i => i.Name, StringComparer.Ordinal))
                     {
                         if (e.Name.Equals("IFirmwareInstall"))
                         {

@@ -13,7 +13,8 @@ namespace IXVEVO
         PACKAGED_FIRMWARE_MISSING = 6,
         FAILED = 7,
         TIMEOUT = 8,
-        VERSION_UNAVAILABLE = 9
+        VERSION_UNAVAILABLE = 9,
+        NOT_FOUND = 10
     }
 
     public interface IFirmwareInstall

@@ -4,7 +4,7 @@ using System.Linq;
 using DaltaVik;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 
 namespace DaltaVik.Tests
 {

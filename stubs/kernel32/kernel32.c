@@ -16,6 +16,16 @@
 #include <string.h>
 #include <strings.h>
 
+/* A Windows path with '/' for '\\' (the caller frees it). */
+static char *unix_path(const char *path)
+{
+    char *name = strdup(path);
+    for (char *c = name; *c; c++)
+        if (*c == '\\')
+            *c = '/';
+    return name;
+}
+
 void *LoadLibrary(const char *path)
 {
     char *name;
@@ -24,10 +34,7 @@ void *LoadLibrary(const char *path)
         errno = EINVAL;
         return NULL;
     }
-    name = strdup(path);
-    for (char *c = name; *c; c++)
-        if (*c == '\\')
-            *c = '/';
+    name = unix_path(path);
     lib = dlopen(name, RTLD_NOW | RTLD_LOCAL);
     free(name);
     if (!lib)
@@ -57,9 +64,11 @@ uint32_t SetThreadExecutionState(uint32_t flags) { return flags ? 0x80000000u : 
 
 static char *read_file(const char *path)
 {
-    FILE *f = fopen(path, "rb");
+    char *name = unix_path(path);
+    FILE *f = fopen(name, "rb");
     long n;
     char *text;
+    free(name);
     if (!f)
         return NULL;
     fseek(f, 0, SEEK_END);
@@ -183,7 +192,9 @@ int64_t WritePrivateProfileString(const char *section, const char *key, const ch
         cut_from = sec_start, cut_to = sec_end;
     else if (sec_start && cut_from == cut_to)
         cut_from = cut_to = sec_end;
-    f = fopen(path, "wb");
+    p = unix_path(path);
+    f = fopen(p, "wb");
+    free((char *)p);
     if (!f) {
         free(text);
         return 0;

@@ -268,7 +268,7 @@ namespace Calibration_Lib
                 byte lastIndex = (byte)(m_consumer - 1);
                 byte nextIndex = (byte)(m_consumer + 1);
                 rsp3 = m_dataBuf[m_consumer];
-                if ((m_DebugStreamWriter != null) && (m_DebugStreamWriter1.BaseStream != null))
+                if ((m_DebugStreamWriter1 != null) && (m_DebugStreamWriter1.BaseStream != null))
                 {
                     m_DebugStreamWriter1.WriteLine("[" + DateTime.Now.Minute.ToString() + ":" + DateTime.Now.Second.ToString() + ":" + DateTime.Now.Millisecond.ToString() + "]===FAKE DATA===" + m_dataBuf[lastIndex].ToString() + "|" + rsp3.ToString() + "|" + m_dataBuf[nextIndex].ToString());
                     m_DebugStreamWriter1.Flush();
@@ -278,7 +278,7 @@ namespace Calibration_Lib
         }
         private void WriteDebugInfo(RESPONSE_CODE code1, RESPONSE_CODE code2, RESPONSE_CODE code3, string startInfo)
         {
-            if ((m_DebugStreamWriter != null) && (m_DebugStreamWriter1.BaseStream != null))
+            if ((m_DebugStreamWriter1 != null) && (m_DebugStreamWriter1.BaseStream != null))
             {
                 string info = startInfo;
                 if (code1 != RESPONSE_CODE.ACK_1) info += "RSP1:" + code1.ToString();

@@ -127,6 +127,7 @@ namespace Calibration_Lib
                           + "\\DalbeRio\\VL53L5_ISH_CalibrationTool\\";
             }
 
+            m_Pathv = m_Pathv ?? m_Path;
             if (!Directory.Exists(m_Path))
             {
                 Directory.CreateDirectory(m_Path);

@@ -105,7 +105,7 @@ namespace CalibrationTool
         {
             int iPass = 0;
             SetCalStatus(CalState.CalOffsetSel);          
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_REF_SPAD_CALIBRATION_GOLDEN);                              
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_NVM_REFSPAD);                              
             if (iPass == 0)
             {
                 m_bCalPass = true;
@@ -145,7 +145,7 @@ namespace CalibrationTool
         {
             int iPass = 0;
             SetCalStatus(CalState.CalOffsetSel);            
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET_CALIBRATION_GOLDEN);                        
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_NVM16_OFFSET);                        
             if (iPass == 0)
             {
                 m_bCalPass = true;
@@ -189,7 +189,7 @@ namespace CalibrationTool
         {
             int iPass = 0;
             SetCalStatus(CalState.CalOffsetSel);            
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_REF_SPAD_CALIBRATION);                        
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_REFSPAD_CAL);                        
             // Check Command ans set variable to result screen --------------------------
             if (iPass == 0)
             {
@@ -229,7 +229,7 @@ namespace CalibrationTool
         {
             int iPass = 0;
             SetCalStatus(CalState.CalOffsetSel);           
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK16_CALIBRATION);                        
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK16_CAL);                        
             if (iPass == 0)
             {
                 m_bCalPass = true;
@@ -272,7 +272,7 @@ namespace CalibrationTool
         {
             int iPass = 0;
             SetCalStatus(CalState.CalOffsetSel);            
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK64_CALIBRATION);                       
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK64_CAL);                       
             if (iPass == 0)
             {
                 m_bCalPass = true;
@@ -313,7 +313,7 @@ namespace CalibrationTool
         private void CmdCalibrateOffset16(string value)
         {
             int iPass = 0;  
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET16_CALIBRATION);                            
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET16_CAL);                            
             // Check Command ans set variable to result screen --------------------------
             if (iPass == 0)
             {
@@ -360,7 +360,7 @@ namespace CalibrationTool
         {
             int iPass = 0;  
             SetCalStatus(CalState.CalOffsetSel);  
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET64_CALIBRATION);                            
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET64_CAL);                            
             // Check Command ans set variable to result screen --------------------------
             if (iPass == 0)
             {
@@ -413,7 +413,7 @@ namespace CalibrationTool
         {
             int iPass = 0;
 
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_CHANGE_WORK_MODE);
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_ChangeMode);
             if (iPass == 0)
             {
                 System.Console.WriteLine("CMD_ChangeMode ret-1={0}PASS", iPass);
@@ -444,7 +444,7 @@ namespace CalibrationTool
             }
 
             System.Threading.Thread.Sleep(100);
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING16);
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING_16);
             if (iPass == 0)
             {
                 System.Console.WriteLine("CMD_HWCheck ret={0}", iPass);
@@ -454,7 +454,7 @@ namespace CalibrationTool
                 System.Console.WriteLine("CMD_HWCheck ret={0}fail", iPass);
             }
             System.Threading.Thread.Sleep(200);
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING16);
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING_16);
             if (iPass == 0)
             {
                 System.Console.WriteLine("CMD_HWCheck ret={0}", iPass);
@@ -466,7 +466,7 @@ namespace CalibrationTool
             }
 
             System.Threading.Thread.Sleep(200);
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING16);
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING_16);
             if (iPass == 0)
             {
                 System.Console.WriteLine("CMD_HWCheck ret={0}", iPass);
@@ -497,7 +497,7 @@ namespace CalibrationTool
                 System.Console.WriteLine("CMD_VERSION ret={0}fail", iPass);
                 return ;
             }
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING16);
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING_16);
             if (iPass == 0)
             {
                 System.Console.WriteLine("CMD_RANGING_16 ret={0}", iPass);
@@ -509,7 +509,7 @@ namespace CalibrationTool
                 return ;
             }
 
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING16);
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING_16);
             if (iPass == 0)
             {
                 System.Console.WriteLine("CMD_RANGING_16 ret={0}", iPass);
@@ -521,7 +521,7 @@ namespace CalibrationTool
                 return ;
             }
 
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING16);
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING_16);
             if (iPass == 0)
             {
                 System.Console.WriteLine("CMD_RANGING_16 ret={0}", iPass);
@@ -532,7 +532,7 @@ namespace CalibrationTool
                 return ;
             }
 
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING16);
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_RANGING_16);
             if (iPass == 0)
             {
                 System.Console.WriteLine("CMD_RANGING_16 ret={0}", iPass);              
@@ -546,7 +546,7 @@ namespace CalibrationTool
             System.Console.WriteLine("CMD_RANGING_16 Done");
 
 
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK64_CALIBRATION);
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK64_CAL);
             if (iPass == 0)
             {
                 System.Console.WriteLine("CMD_XTALK64_CAL ret={0}", iPass);
@@ -568,7 +568,7 @@ namespace CalibrationTool
             //calibrateall setting start
          
             SetCalStatus(CalState.CalOffsetSel);            
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_REF_SPAD_CALIBRATION_GOLDEN);            
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_NVM_REFSPAD);            
             if (iPass == 0)
             {
                 m_bCalPass = true;
@@ -594,7 +594,7 @@ namespace CalibrationTool
             }
             value = "get_caldata_refspad_nvm";
             ConsoleOutputResult(value, iPass, 0, 0, m_writetoiss);
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET_CALIBRATION_GOLDEN);            
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_NVM16_OFFSET);            
             if (iPass == 0)
             {
                 m_bCalPass = true;
@@ -627,7 +627,7 @@ namespace CalibrationTool
             }
             value = "get_caldata_offset_nvm";
             ConsoleOutputResult(value, iPass, m_SignalRate1, m_Distance1, m_writetoiss);
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_REF_SPAD_CALIBRATION);            
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_REFSPAD_CAL);            
 
             if (iPass == 0)
             {
@@ -661,7 +661,7 @@ namespace CalibrationTool
             value = "calibrate_refspad";
             ConsoleOutputResult(value, iPass, 0, 0, m_writetoiss);
             
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK16_CALIBRATION);            
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK16_CAL);            
             if (iPass == 0)
             {
                 m_bCalPass = true;
@@ -697,7 +697,7 @@ namespace CalibrationTool
             }
             value = "calibrate_xtalk16";
             ConsoleOutputResult(value, iPass, m_SignalRate2, m_Distance2, m_writetoiss);
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK64_CALIBRATION);            
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK64_CAL);            
             if (iPass == 0)
             {
                 m_bCalPass = true;
@@ -729,7 +729,7 @@ namespace CalibrationTool
             value = "calibrate_xtalk64";
             ConsoleOutputResult(value, iPass, m_SignalRate3, m_Distance3, m_writetoiss);
             
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET16_CALIBRATION);                            
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET16_CAL);                            
             // Check Command ans set variable to result screen --------------------------
             if (iPass == 0)
             {
@@ -763,7 +763,7 @@ namespace CalibrationTool
             }
             value = "calibrate_offset16";
             ConsoleOutputResult(value, iPass, m_SignalRate4, m_Distance4, m_writetoiss);
-            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET64_CALIBRATION);                            
+            iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET64_CAL);                            
             // Check Command ans set variable to result screen --------------------------
             if (iPass == 0)
             {
@@ -910,7 +910,7 @@ namespace CalibrationTool
                 else if (value == "get_caldata_refspad_nvm")
                 {
                     SetCalStatus(CalState.CalOffsetSel);                    
-                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_REF_SPAD_CALIBRATION_GOLDEN);                                
+                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_NVM_REFSPAD);                                
                     if (iPass == 0)
                     {
                         m_bCalPass = true;                        
@@ -941,7 +941,7 @@ namespace CalibrationTool
                 else if (value == "get_caldata_offset_nvm")
                 {
                     SetCalStatus(CalState.CalOffsetSel);                    
-                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET_CALIBRATION_GOLDEN);                               
+                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_NVM16_OFFSET);                               
                     if (iPass == 0)
                     {
                         m_bCalPass = true;
@@ -981,7 +981,7 @@ namespace CalibrationTool
                 else if (value == "calibrate_refspad")
                 {
                     SetCalStatus(CalState.CalOffsetSel);                    
-                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_REF_SPAD_CALIBRATION);
+                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_REFSPAD_CAL);
                     // Check Command ans set variable to result screen --------------------------
 
                     if (iPass == 0)
@@ -1019,7 +1019,7 @@ namespace CalibrationTool
                 else if (value == "calibrate_xtalk16")
                 {
                     SetCalStatus(CalState.CalOffsetSel);                    
-                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK16_CALIBRATION);                               
+                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK16_CAL);                               
                     if (iPass == 0)
                     {
                         m_bCalPass = true;
@@ -1062,7 +1062,7 @@ namespace CalibrationTool
                 else if (value == "calibrate_xtalk64")
                 {
                     SetCalStatus(CalState.CalOffsetSel);                    
-                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK64_CALIBRATION);                               
+                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_XTALK64_CAL);                               
                     if (iPass == 0)
                     {
                         m_bCalPass = true;
@@ -1100,7 +1100,7 @@ namespace CalibrationTool
                 }
                 else if (value == "calibrate_offset16")
                 {
-                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET16_CALIBRATION);                               
+                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET16_CAL);                               
                     // Check Command ans set variable to result screen --------------------------
                     if (iPass == 0)
                     {
@@ -1144,7 +1144,7 @@ namespace CalibrationTool
                 else if (value == "calibrate_offset64")
                 {
                     SetCalStatus(CalState.CalOffsetSel);                    
-                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET64_CALIBRATION);                               
+                    iPass = m_dataset.RunCommand(Calibration_Lib.DataSetting.CMD_TYPE.CMD_OFFSET64_CAL);                               
                     // Check Command ans set variable to result screen --------------------------
                     if (iPass == 0)
                     {

@@ -60,14 +60,14 @@ namespace CalibrationTool
         }
 
         /// <summary>
-        /// Receives RangeFinder notifications and handles only CMD_SHOT_RANGE_PERF_DATA. For that
+        /// Receives RangeFinder notifications and handles only CMD_RANGING. For that
         /// type it copies the latest status, distance, signal rate and ambient rate from the
         /// dataset into fields, and refreshRangingData raises change notifications for those four
         /// properties. All other command types are ignored.
         /// </summary>
         private void displayData(DataSetting.CMD_TYPE cmd_type)
         {
-            if (cmd_type == DataSetting.CMD_TYPE.CMD_SHOT_RANGE_PERF_DATA)
+            if (cmd_type == DataSetting.CMD_TYPE.CMD_RANGING)
             {
                 // The values are read from the dataset rather than passed in, so they are whatever
                 // the dataset holds when the callback runs.
@@ -552,14 +552,14 @@ namespace CalibrationTool
             set
             {
             }
-            get { return m_BtnRefSpadEnabled; }
+            get { return m_BtnNVMRefSpadEnabled; }
         }
         public bool BtnNVM16OffSetEnabled
         {
             set
             {
             }
-            get { return m_BtnRefSpadEnabled; }
+            get { return m_BtnNVM16OffSetEnabled; }
         }
 
         public bool BtnRefSpadEnabled
@@ -574,29 +574,37 @@ namespace CalibrationTool
             set
             {
             }
-            get { return m_BtnRefSpadEnabled; }
+            get { return m_BtnXtalk16Enabled; }
         }
         public bool BtnXtalk64Enabled
         {
             set
             {
             }
-            get { return m_BtnRefSpadEnabled; }
+            get { return m_BtnXtalk64Enabled; }
         }
         public bool BtnCalOffset16Enabled
         {
             set
             {
             }
-            get { return m_BtnRefSpadEnabled; }
+            get { return m_BtnCalOffset16Enabled; }
         }
         public bool BtnCalOffset64Enabled
         {
             set
             {
             }
-            get { return m_BtnRefSpadEnabled; }
+            get { return m_BtnCalOffset64Enabled; }
         }
+        public bool BtnAllsetEnabled
+        {
+            set
+            {
+            }
+            get { return m_BtnAllsetEnabled; }
+        }
+
         public bool BtnCalOffsetEnabled1
         {
             set
@@ -1090,7 +1098,7 @@ namespace CalibrationTool
 
             // Must come before RunCommand so the RangeFinder is paused while the command runs.
             SetCalStatus(CalState.CalOffsetSel);
-            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_CALIBRATION_SET_NVM_REF);
+            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_NVM_REFSPAD);
             m_CalResult = "";
            
             if (ret == 0)
@@ -1147,7 +1155,7 @@ namespace CalibrationTool
             m_SignalRate1 = 0;
 
             SetCalStatus(CalState.CalOffsetSel);
-            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_CALIBRATION_NVM_16_OFFSET);
+            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_NVM16_OFFSET);
             
             if (ret == 0)
             {
@@ -1194,7 +1202,7 @@ namespace CalibrationTool
             m_CalResult2 = string.Empty;
             LabelCalResult2.Text = string.Empty;
             SetCalStatus(CalState.CalOffsetSel);
-            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_CALIBRATION_SET_REF);
+            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_REFSPAD_CAL);
                        
             if (ret == 0)
             {
@@ -1241,7 +1249,7 @@ namespace CalibrationTool
             m_SignalRate2 = 0;
 
             SetCalStatus(CalState.CalOffsetSel);
-            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_CALIBRATION_XTALK_16);
+            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_XTALK16_CAL);
             
             if (ret == 0)
             {
@@ -1292,7 +1300,7 @@ namespace CalibrationTool
             m_SignalRate3 = 0;
             
             SetCalStatus(CalState.CalOffsetSel);
-            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_CALIBRATION_XTALK_64);
+            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_XTALK64_CAL);
                    
 
             // Return codes 0 and -0x42 both lead to reading the measurement. With a threshold of
@@ -1304,7 +1312,7 @@ namespace CalibrationTool
                 m_SignalRate3 = m_dataset.SignalRateL5;
                 // Set true first and lowered only in the threshold-failure branch below.
                 m_funcstatus4 = true;
-                if (m_SignalRate3 <= m_dataset.XtalkThreshold)
+                if (m_SignalRate3 <= m_dataset.xTalkThreshold)
                 {
                     m_bCalPass = true;
                     m_funcstatus4 = true;
@@ -1363,7 +1371,7 @@ namespace CalibrationTool
             m_Distance4 = 0;
             m_SignalRate4 = 0;
 
-            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_CALIBRATION_OFFSET_16);
+            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_OFFSET16_CAL);
                             
             if (ret == 0)
             {
@@ -1413,7 +1421,7 @@ namespace CalibrationTool
             m_SignalRate5 = 0;
 
             SetCalStatus(CalState.CalOffsetSel);
-            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_CALIBRATION_OFFSET_64);
+            ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_OFFSET64_CAL);
               
             if (ret == 0)
             {
@@ -1481,7 +1489,7 @@ namespace CalibrationTool
 
         /// <summary>
         /// Returns at once while a step is selected. From any other phase except Initial, it closes
-        /// the output file and data log, sends CMD_SHOT_CANCEL, and returns to Initial, which
+        /// the output file and data log, sends CMD_RESET, and returns to Initial, which
         /// clears results, sets all pass flags true and resumes ranging. Whenever the first check
         /// is passed, ranging display is then enabled.
         /// </summary>
@@ -1496,7 +1504,7 @@ namespace CalibrationTool
                 // every step handler leaves the panel.
                 m_dataset.CloseOutputFile(m_CalStatus != CalState.CalOffsetDone);
                 m_dataset.CloseDataLog();
-                int ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_SHOT_CANCEL);
+                int ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_RESET);
                 if (ret != 0)
                     MessageShow(ret);
                 SetCalStatus(CalState.Initial);

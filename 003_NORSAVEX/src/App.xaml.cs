@@ -20,6 +20,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using ParameterInfo = NORSAVEX.Model.ParameterInfo;
 
 namespace NORSAVEX
 {
@@ -330,7 +331,7 @@ namespace NORSAVEX
             ResourceDictionary resource = null;
             try
             {
-                resource = LoadComponent(new Uri($"Lang\\{cultureInfo.Name}.xaml ", UriKind.Relative)) as ResourceDictionary;
+                resource = LoadComponent(new Uri($"Lang/{cultureInfo.Name}.xaml", UriKind.Relative)) as ResourceDictionary;
             }
             catch (CultureNotFoundException ex)
             {

@@ -75,6 +75,27 @@ namespace NORSAVEX.Interface
         Task<GLResult<bool>> AttachDeviceAsync(int timeoutMin = 1);
     }
 
+    /// <summary>
+    /// One firmware of the package, in a C# plug-in or a native library: its packaged and installed
+    /// versions, install and stage. A result that is an error comes back as a FirmwareException.
+    /// </summary>
+    public interface IFirmwareControl : IDisposable
+    {
+        GLResult<bool> SetInstID(string instID, CancellationToken token);
+
+        Task<GLResult<bool>> InitializeAsync(int timeoutMin);
+
+        Task<GLResult<bool>> FinalizeAsync(int timeoutMin);
+
+        Task<GLResult<FirmwareResult>> GetPackagedFirmwareInfoAsync(Version configVersion, int timeoutMin);
+
+        Task<GLResult<FirmwareResult>> GetInstalledFirmwareInfoAsync(int timeoutMin);
+
+        Task<GLResult<FirmwareResult>> InstallAsync(bool forceInstall, int timeoutMin);
+
+        Task<GLResult<FirmwareResult>> StageAsync(bool forceInstall, int timeoutMin);
+    }
+
     public interface ITurnOnControl : IDisposable
     {
         GLResult<bool> WakeComponents(bool enable, CancellationToken token);

@@ -57,6 +57,21 @@ namespace NORSAVEX.Model
         CreateApp = 1,
     }
 
+    /// <summary>What GL_CheckHBExist answers.</summary>
+    public enum HBStatus
+    {
+        Fail = -1,
+        NotExist = 0,
+        Exist = 1,
+    }
+
+    /// <summary>How the monitors' hubs are connected, as GL_CheckHBExist answers.</summary>
+    public static class ConnectMode
+    {
+        public const int HubDirect = (int)HBStatus.NotExist;
+        public const int HostBridgeDeviceExist = (int)HBStatus.Exist;
+    }
+
     public delegate int GL_AttachDevice();
 
     public delegate int GL_CheckHBExist();

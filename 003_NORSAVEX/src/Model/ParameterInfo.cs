@@ -52,7 +52,7 @@ namespace NORSAVEX.Model
             new ParameterParser("(-h|-help|\\/h)$", p => p.IsHelp = true),
             new ParameterParser("-debug$", p=>p.IsDebug =true),
             new ParameterParser("-skipcheck$", p =>{ }),
-            new ParameterParser("-bo",p => p.IsBreakOff = true),
+            new ParameterParser("-bo$",p => p.IsBreakOff = true),
             new SetDetectParameterParser(),
             new SetUpdateParameterParser(),
             new InstallLogPathParameterParser(),

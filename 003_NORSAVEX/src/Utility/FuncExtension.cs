@@ -66,7 +66,7 @@ namespace NORSAVEX.Utility
         /// <param name="delaySecondTime">等待或迟延的时间（以秒为单位）。</param>
         /// <returns></returns>
 
-        public static async Task DelayAsync(int delaySecondTime)
+        public static async Task DelayAsync(this int delaySecondTime)
         {
             var watcher = Stopwatch.StartNew();
             var delayTime = TimeSpan.FromSeconds(delaySecondTime);

@@ -18,11 +18,11 @@ namespace NORSAVEX.Utility
 {
     public class HPInstallFramework
     {
-        private const string TargetAssemblyName = "HP.FirmwareInstall.dll";
-        private const string FirmwareInfoTypeName = "HP.FirmwareInfo";
-        private const string FirmwareVersionTypeName = "HP.FirmwareVersion";
-        private const string FirmwareOptionTypeName = "HP.FirmwareOption";
-        private const string HPResultTypeName = "HP.ZALRARIO_RESULT";
+        private const string TargetAssemblyName = "IXVEVO.FirmwareInstall.dll";
+        private const string FirmwareInfoTypeName = "IXVEVO.FirmwareInfo";
+        private const string FirmwareVersionTypeName = "IXVEVO.FirmwareVersion";
+        private const string FirmwareOptionTypeName = "IXVEVO.FirmwareOption";
+        private const string HPResultTypeName = "IXVEVO.ZALRARIO_RESULT";
 
         private Assembly _targetAssembly;
         private Type _firmwareInfoType;
@@ -94,7 +94,7 @@ namespace NORSAVEX.Utility
             }
             catch (Exception ex)
             {
-                LoggerHost.Current.Logger.Error("Fail to Create HP.FirmwareOption Instance. ex:" + ex.Message);
+                LoggerHost.Current.Logger.Error("Fail to Create IXVEVO.FirmwareOption Instance. ex:" + ex.Message);
             }
             // Reached both after a logged exception and, without logging, when IsValid is false.
             result = null;

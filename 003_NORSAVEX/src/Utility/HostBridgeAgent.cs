@@ -22,7 +22,7 @@ namespace NORSAVEX.Utility
                     pipeClient.Write(messageBytes, 0, messageBytes.Length);
                     LoggerHost.Current.Logger.Debug($"Success to Send message : {message}.");
 
-                    if (message == HostBridgeMessageType.Start)
+                    if (message == HostBridgeMessageType.DestoryApp)
                     {
                         IsNeededRestore = true;
                     }

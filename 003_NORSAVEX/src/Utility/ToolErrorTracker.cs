@@ -71,7 +71,7 @@ namespace NORSAVEX.Utility
 
         public void AddError(UpdateCapacityExitCode result, string message = null, [System.Runtime.CompilerServices.CallerMemberName] string methodName = "", [System.Runtime.CompilerServices.CallerFilePath] string sourceFilePath = "")
         {
-            if(result != UpdateCapacityExitCode.OK)
+            if(result != UpdateCapacityExitCode.ERROR_SUCCESS)
             {
                 System.Environment.ExitCode = (int)result;
 

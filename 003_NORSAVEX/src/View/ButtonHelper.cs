@@ -21,11 +21,10 @@ namespace NORSAVEX.View
         }
 
         /// <summary>
-        /// Registered under the name "IsHide", while XAML reaches it through the GetShowButton and
-        /// SetShowButton accessors.
+        /// Registered as "ShowButton", the name XAML reaches through GetShowButton and SetShowButton.
         /// </summary>
         public static readonly DependencyProperty ShowButtonProperty =
-            DependencyProperty.RegisterAttached("IsHide", typeof(bool), typeof(ButtonHelper), new PropertyMetadata(true, OnShowButtonChanged));
+            DependencyProperty.RegisterAttached("ShowButton", typeof(bool), typeof(ButtonHelper), new PropertyMetadata(true, OnShowButtonChanged));
 
         /// <summary>
         /// Targets that are not UIElement are silently ignored.

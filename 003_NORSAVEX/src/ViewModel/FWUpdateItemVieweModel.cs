@@ -294,14 +294,14 @@ namespace NORSAVEX.ViewModel
         }
         glResult = new GLResult<FirmwareResult>(ex);
       }
-      this.SetTaskError(FirmwareAction.Stage, !glResult.IsSuccess);
+      this.SetTaskError(FirmwareAction.Install, !glResult.IsSuccess);
       this.TaskStatus = glResult.IsSuccess ? TaskStatus.Normal : TaskStatus.Error;
       if (!glResult.IsSuccess || this.InstalledFWVersion.Version == this.FWVersion.Version)
         return glResult.IsSuccess;
       ToolErrorTracker.Current.AddError(UpdateCapacityExitCode.ERROR_FAILED, this._rawData.DisplayName);
       this.Status = string.Format(LanguageProvider.Current["Error_UnexpectedVersion"], (object) this.FWVersion.Version);
       this.TaskStatus = TaskStatus.Error;
-      this.SetTaskError(FirmwareAction.Stage, true);
+      this.SetTaskError(FirmwareAction.Install, true);
       return false;
     }
 

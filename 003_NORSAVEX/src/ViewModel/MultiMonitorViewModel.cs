@@ -53,7 +53,7 @@ namespace NORSAVEX.ViewModel
         private bool IsUnitTest => DebugerConditional.Current.IsUnitTest;
 
         private bool IsDebug => DebugerConditional.Current.IsDebug;
-        private bool IsPreload => _info.IsDebug;
+        private bool IsPreload => _info.IsDebug || _info.IsCheckVersion;
         private bool IsPackageVersionUpdating { get; set; }
         public bool IsInstalled
         {

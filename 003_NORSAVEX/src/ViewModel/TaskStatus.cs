@@ -4,8 +4,10 @@ namespace NORSAVEX.ViewModel
 {
     public enum TaskStatus
     {
+        None = -1,
         Normal = 0,
         Warming,
-        Error
+        Error,
+        ReadyToInstall
     }
 }

@@ -3,6 +3,7 @@
 // this assembly (name=, version=a.b.c.d, date=yyyy-mm-dd, and fail=MESSAGE to make every call
 // fail); what is installed is kept in "<Class>.installed", what is staged in "<Class>.staged".
 // Install copies the packaged version when it is newer than the installed one, or always when forced.
+// The 2.2 class, first in this assembly, also serves as a turn-on control (WakeUpComponents).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,7 +15,7 @@ namespace FirmwarePlugin
 {
     public abstract class PackagedFirmware
     {
-        private string File(string kind) =>
+        protected string File(string kind) =>
             Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), GetType().Name + "." + kind);
 
         private Dictionary<string, string> Read(string kind) =>
@@ -85,16 +86,6 @@ namespace FirmwarePlugin
         public FirmwareInfo Stage(bool bForce = false) => Put("staged", bForce);
     }
 
-    /// <summary>Interface version 1.</summary>
-    public class FirmwarePluginV1 : PackagedFirmware, IFirmwareInstall
-    {
-    }
-
-    /// <summary>Interface version 2.0: force and stage.</summary>
-    public class FirmwarePluginV20 : PackagedFirmware, IFirmwareInstall20
-    {
-    }
-
     /// <summary>Interface version 2.2: options (stage, force, device instance).</summary>
     public class FirmwarePluginV22 : PackagedFirmware, IFirmwareInstall22
     {
@@ -113,5 +104,22 @@ namespace FirmwarePlugin
             InstID = instID;
             return 0;
         }
+
+        /// <summary>As a turn-on control: records awake=1|0 in "FirmwarePluginV22.turnon".</summary>
+        public int WakeUpComponents(bool enable)
+        {
+            System.IO.File.WriteAllText(File("turnon"), "awake=" + (enable ? 1 : 0) + Environment.NewLine);
+            return 0;
+        }
+    }
+
+    /// <summary>Interface version 1.</summary>
+    public class FirmwarePluginV1 : PackagedFirmware, IFirmwareInstall
+    {
+    }
+
+    /// <summary>Interface version 2.0: force and stage.</summary>
+    public class FirmwarePluginV20 : PackagedFirmware, IFirmwareInstall20
+    {
     }
 }

@@ -4,6 +4,7 @@
  * (name=, version=a.b.c.d, date=yyyy-mm-dd, and fail=MESSAGE to make every call fail); the
  * installed version is kept in "<library>.installed" (version=), a staged one in "<library>.staged".
  * Install copies the packaged version to the installed one when it is newer, or always when forced.
+ * As a turn-on library, ZALRARIO_WakeUpComponents records awake=0|1 in "<library>.turnon".
  */
 #include <stdint.h>
 #include "../common/kvfile.h"
@@ -125,3 +126,5 @@ static void put(ZALRARIO_FIRMWARE_INFO *fi, const char *which)
 void ZALRARIO_Install(ZALRARIO_FIRMWARE_INFO *fi) { put(fi, "installed"); }
 
 void ZALRARIO_Stage(ZALRARIO_FIRMWARE_INFO *fi) { put(fi, "staged"); }
+
+int ZALRARIO_WakeUpComponents(int enable) { return kv_set("turnon", "awake", enable ? "1" : "0") ? 0 : FAILED; }

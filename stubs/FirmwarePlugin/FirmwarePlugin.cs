@@ -29,7 +29,7 @@ namespace FirmwarePlugin
             info = default(FirmwareInfo);
             if (!Read("package").TryGetValue("fail", out var message))
                 return false;
-            info = new FirmwareInfo { Name = GetType().Name, Result = ZALRARIO_RESULT.FAILED, ErrorMsg = message };
+            info = new FirmwareInfo { Name = GetType().Name, Result = ZALRARIO_RESULT.FAILED, ErrorMsg = message, Version = new FirmwareVersion(0, 0, 0, 0) };
             return true;
         }
 
@@ -41,6 +41,7 @@ namespace FirmwarePlugin
             var info = new FirmwareInfo { Name = package.TryGetValue("name", out var name) ? name : GetType().Name };
             if (!package.TryGetValue("version", out var version) || !FirmwareVersion.TryParse(version, out info.Version))
             {
+                info.Version = new FirmwareVersion(0, 0, 0, 0);
                 info.Result = ZALRARIO_RESULT.PACKAGED_FIRMWARE_MISSING;
                 info.ErrorMsg = "packaged firmware missing";
                 return info;

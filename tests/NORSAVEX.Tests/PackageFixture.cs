@@ -11,15 +11,35 @@ namespace NORSAVEX.Tests
     public sealed class PackageFixture : IDisposable
     {
         private static readonly object LoggerLock = new object();
+        private static readonly System.Collections.Generic.HashSet<string> SharedFolders = new System.Collections.Generic.HashSet<string>();
 
         public static string AppFolder => AppDomain.CurrentDomain.BaseDirectory;
 
-        public string Name { get; } = "pkg-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        public string Name { get; }
 
         public string Folder => Path.Combine(AppFolder, Name);
 
-        public PackageFixture()
+        /// <summary>
+        /// A new folder; or, given a name, that folder emptied: the C# plug-in loads once per
+        /// process, from the first folder it is loaded from, so the tests that load it share one.
+        /// </summary>
+        public PackageFixture(string name = null)
         {
+            Name = name ?? "pkg-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            if (name != null && Directory.Exists(Folder))
+            {
+                lock (SharedFolders)
+                {
+                    if (SharedFolders.Add(name))
+                        Directory.Delete(Folder, true);
+                }
+                if (Directory.Exists(Folder))
+                {
+                    foreach (var file in Directory.GetFiles(Folder))
+                        if (!file.EndsWith(".dll"))
+                            File.Delete(file);
+                }
+            }
             lock (LoggerLock)
             {
                 if (!LoggerHost.Current.IsReady)
@@ -32,8 +52,14 @@ namespace NORSAVEX.Tests
         public string Add(string stub, string name)
         {
             var bin = Environment.GetEnvironmentVariable("STUBS_BIN") ?? throw new InvalidOperationException("source stubs/env.sh first");
-            var source = stub.EndsWith(".so") ? Path.Combine(bin, stub) : Path.Combine(AppFolder, stub);
-            File.Copy(source, Path.Combine(Folder, name));
+            // The C# plug-in is taken from its own build, since a copy in the application folder
+            // would be the one every load of that name finds.
+            var source = stub.EndsWith(".so") ? Path.Combine(bin, stub)
+                : stub == "FirmwarePlugin.dll" ? Path.Combine(bin, "..", "FirmwarePlugin", "bin", "Debug", "net48", stub)
+                : Path.Combine(AppFolder, stub);
+            // A library already there is loaded by the process: it stays as it is.
+            if (!File.Exists(Path.Combine(Folder, name)))
+                File.Copy(source, Path.Combine(Folder, name));
             return Path.Combine(Name, name);
         }
 

@@ -6,6 +6,7 @@ using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 
 namespace NORSAVEX.Model
 {
@@ -26,7 +27,19 @@ namespace NORSAVEX.Model
 
         private ControlBuildManager()
         {
-            using (var container = new CompositionContainer(new AssemblyCatalog(typeof(ControlBuildManager).Assembly)))
+            // The builders exported by this assembly; only exporting types are inspected, since
+            // types that cannot load (where a framework piece is missing) export none.
+            Type[] types;
+            try
+            {
+                types = typeof(ControlBuildManager).Assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                types = ex.Types.Where(p => p != null).ToArray();
+            }
+            var exported = types.Where(p => p.IsDefined(typeof(ExportAttribute), false));
+            using (var container = new CompositionContainer(new TypeCatalog(exported)))
             {
                 container.ComposeParts(this);
             }

@@ -53,7 +53,7 @@ namespace NORSAVEX.Utility
             if (string.IsNullOrEmpty(firstAssemblyPath))
                 return;
 
-            _targetAssembly = Assembly.LoadFile(firstAssemblyPath);
+            _targetAssembly = Assembly.LoadFrom(firstAssemblyPath);
             if (_targetAssembly == null) return;
 
             _firmwareInfoType = _targetAssembly.GetType(FirmwareInfoTypeName);

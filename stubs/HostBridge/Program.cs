@@ -17,11 +17,11 @@ class Program
             return 1;
         }
         int count = args.Length > 1 ? int.Parse(args[1]) : int.MaxValue;
-        for (int i = 0; i < count; i++)
+        using (var server = new NamedPipeServerStream("hostbridge", PipeDirection.InOut))
         {
-            using (var server = new NamedPipeServerStream("hostbridge", PipeDirection.InOut))
+            Console.WriteLine("listening");
+            for (int i = 0; i < count; i++)
             {
-                Console.WriteLine("listening");
                 server.WaitForConnection();
                 var buffer = new byte[256];
                 var message = new StringBuilder();
@@ -29,6 +29,7 @@ class Program
                 while ((read = server.Read(buffer, 0, buffer.Length)) > 0)
                     message.Append(Encoding.UTF8.GetString(buffer, 0, read));
                 File.AppendAllText(args[0], message + Environment.NewLine);
+                server.Disconnect();
             }
         }
         return 0;

@@ -90,14 +90,14 @@ namespace NORSAVEX.Tests
         }
 
         [Fact]
-        public void NativePackageWithoutFirmware_ReadsAsMissing()
+        public async Task NativePackageWithoutFirmware_ReadsAsMissing()
         {
             var (path, state) = Firmware(false, "3.2.1.0");
             _package.Write(state + ".package", "");
             var control = Create(path);
-            control.InitializeAsync(1).Wait();
+            await control.InitializeAsync(1);
 
-            var result = control.GetPackagedFirmwareInfoAsync(null, 1).Result;
+            var result = await control.GetPackagedFirmwareInfoAsync(null, 1);
 
             Assert.Equal(ZALRARIO_RESULT.ZALRARIO_RESULT_FAILED, Assert.IsType<FirmwareException>(result.Exception).FWResult.Result);
             Assert.Equal(ZALRARIO_RESULT.ZALRARIO_RESULT_PACKAGED_FIRMWARE_MISSING, ((FirmwareException)result.Exception).FWResult.InternalResult);

@@ -73,8 +73,8 @@ namespace NORSAVEX.ViewModel
         private IHubControl Control => _core?.Control;
 
         /// <summary>
-        /// Selects monitor monitorIndex, matches its firmware configuration, reads its package
-        /// version, checks its model and wakes its components. In unit-test mode, takes the first
+        /// Attaches the hub library, selects monitor monitorIndex, matches its firmware
+        /// configuration, reads its package version, checks its model and wakes its components. In unit-test mode, takes the first
         /// configuration without hardware.
         /// </summary>
         public async Task<bool> Initialize(bool isUnitTest, int monitorIndex)
@@ -99,6 +99,10 @@ namespace NORSAVEX.ViewModel
                 if (!token.IsSuccess)
                     throw new HubException(UpdateCapacityExitCode.ERROR_CANNOT_DETECT_DEVICE, "Status_DeviceNotDetected", token.Exception);
                 _hubToken = token.Data;
+
+                var attached = await Control.InitializeAsync(OperationTimeout);
+                if (!attached.IsSuccess)
+                    throw new HubException(UpdateCapacityExitCode.ERROR_CANNOT_CONNECT_DEVICE, "Error_NotConnected", attached.Exception);
 
                 var selected = Control.SetParameter(new GL_PARAMETER { hubToken = _hubToken });
                 if (!selected.IsSuccess)

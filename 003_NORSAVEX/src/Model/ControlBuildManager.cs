@@ -58,32 +58,22 @@ namespace NORSAVEX.Model
             return true;
         }
 
-        public bool TryCreate(PlatformPath platform, out IFirmwareControl control)
-        {
-            foreach (var builder in Builders)
-            {
-                try
-                {
-                    if (builder.TryCreate(platform, out control, out var ex))
-                        return true;
-                    Log(platform, builder, ex);
-                }
-                catch (Exception ex)
-                {
-                    Log(platform, builder, ex);
-                }
-            }
-            control = null;
-            return false;
-        }
+        public bool TryCreate(PlatformPath platform, out IFirmwareControl control) =>
+            TryBuild(platform, (IFirmwareControlBuilder builder, out IFirmwareControl created, out Exception ex) => builder.TryCreate(platform, out created, out ex), out control);
 
-        public bool TryCreate(PlatformPath platform, out ITurnOnControl control)
+        public bool TryCreate(PlatformPath platform, out ITurnOnControl control) =>
+            TryBuild(platform, (IFirmwareControlBuilder builder, out ITurnOnControl created, out Exception ex) => builder.TryCreate(platform, out created, out ex), out control);
+
+        private delegate bool Build<T>(IFirmwareControlBuilder builder, out T control, out Exception ex);
+
+        /// <summary>The control of the first builder that can create it.</summary>
+        private bool TryBuild<T>(PlatformPath platform, Build<T> build, out T control) where T : class
         {
             foreach (var builder in Builders)
             {
                 try
                 {
-                    if (builder.TryCreate(platform, out control, out var ex))
+                    if (build(builder, out control, out var ex))
                         return true;
                     Log(platform, builder, ex);
                 }

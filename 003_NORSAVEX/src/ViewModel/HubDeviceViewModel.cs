@@ -38,7 +38,8 @@ namespace NORSAVEX.ViewModel
             _core = core ?? throw new ArgumentNullException(nameof(core));
         }
 
-        public bool IsReady { get; private set; }
+        /// <summary>The hub library is loaded and the monitors found: it must be finalized and disposed at exit.</summary>
+        public bool IsReady => _core.IsInitializedSafe() && !_core.IsDisposed;
 
         public uint MonitorCount => _core.MonitorCountSafe();
 
@@ -67,7 +68,7 @@ namespace NORSAVEX.ViewModel
 
         public bool HideStageOption => _core?.PackageConfig?.HideStageRadio ?? true;
 
-        public bool CanUpdatePackageVersion => IsReady && PackageVersion != null &&
+        public bool CanUpdatePackageVersion => IsReady && FwListConfig != null && PackageVersion != null &&
                                               (InstalledPackageVersion == null || InstalledPackageVersion.CompareTo(PackageVersion) != 0);
 
         private IHubControl Control => _core?.Control;
@@ -80,7 +81,6 @@ namespace NORSAVEX.ViewModel
         public async Task<bool> Initialize(bool isUnitTest, int monitorIndex)
         {
             _lastError.ResetError();
-            IsReady = false;
             try
             {
                 if (isUnitTest)
@@ -88,7 +88,6 @@ namespace NORSAVEX.ViewModel
                     var first = FirmareConfigProvider.Current.PackageConfig.HWCombinationIDs.First();
                     FwListConfig = FirmareConfigProvider.Current.FirmwareConfigs[first.FWConfigPath];
                     CombinationID = first.Value;
-                    IsReady = true;
                     return true;
                 }
 
@@ -135,7 +134,6 @@ namespace NORSAVEX.ViewModel
                     await WakeComponents(true);
                 }
 
-                IsReady = true;
                 return true;
             }
             catch (HubException ex)
@@ -213,7 +211,6 @@ namespace NORSAVEX.ViewModel
         {
             if (Control != null)
                 await Control.FinalizeAsync(OperationTimeout);
-            IsReady = false;
         }
 
         public LastErrorInfo GetLastError() => _lastError.GetLastError();

@@ -22,10 +22,12 @@ namespace NORSAVEX.Utility
             return File.Exists(fullPath);
         }
 
-        /// <summary>Reads a public field or property of the instance.</summary>
+        /// <summary>Reads a public field or property of the instance (a null member reads as null).</summary>
         public static bool TryGetValue<T>(Type type, object instance, string memberName, out T value)
         {
             value = default(T);
+            if (instance == null)
+                return false;
             try
             {
                 object raw;

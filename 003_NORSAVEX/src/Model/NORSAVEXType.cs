@@ -68,7 +68,6 @@ namespace NORSAVEX.Model
     /// <summary>How the monitors' hubs are connected, as GL_CheckHBExist answers.</summary>
     public static class ConnectMode
     {
-        public const int HubDirect = (int)HBStatus.NotExist;
         public const int HostBridgeDeviceExist = (int)HBStatus.Exist;
     }
 

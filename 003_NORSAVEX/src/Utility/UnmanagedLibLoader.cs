@@ -11,8 +11,6 @@ namespace NORSAVEX.Utility
     {
         private UnmanagedLibEntity _library;
 
-        public string Path => _library?.Path;
-
         public UnmanagedLibLoader(UnmanagedLibEntity library)
         {
             _library = library;

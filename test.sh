@@ -5,6 +5,9 @@ set -uo pipefail
 cd "$(dirname "$0")"
 make -s -C stubs || exit 1
 source ./stubs/env.sh
+# The tests' registry (Mono keeps it in files) goes to a temporary folder, not the machine's.
+export MONO_REGISTRY_PATH="$(mktemp -d)"
+trap 'rm -rf "$MONO_REGISTRY_PATH"' EXIT
 dotnet build All.sln -nologo -v q || exit 1
 dotnet test All.sln --no-build -nologo "$@" | tee /tmp/test-output.$$
 status=${PIPESTATUS[0]}

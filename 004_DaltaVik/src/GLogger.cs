@@ -272,7 +272,7 @@ namespace DaltaVik
                 {
                     WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                     FileName = "usbview.exe",
-                    Arguments = $"/q /f /saveall:{Path.Combine(Path.GetDirectoryName(appender.LogFullPath()), $"{funcName}usbviewinfo_{ConvertToTimestamp(DateTime.Now)}.txt")}",
+                    Arguments = $"/q /f /saveall:\"{Path.Combine(Path.GetDirectoryName(appender.LogFullPath()), $"{funcName}usbviewinfo_{ConvertToTimestamp(DateTime.Now)}.txt")}\"",
                     UseShellExecute = false,
                 };
                 try
@@ -318,7 +318,7 @@ namespace DaltaVik
                 try
                 {
                     var txtPath = Path.Combine(Path.GetDirectoryName(appender.LogFullPath()), "systeminfo.txt");
-                    info.Arguments = "/t " + txtPath;
+                    info.Arguments = "/t \"" + txtPath + "\"";
                     using (Process proc = Process.Start(info))
                     {
                         proc.WaitForExit();

@@ -1329,9 +1329,9 @@ namespace CalibrationTool
             }
             else if (value == "calibrate_xtalk64")
             {               
-                if (iWriteToIss) System.Console.WriteLine("data saved to ISS");
                 if (iPass == 0)
                 {
+                    if (iWriteToIss) System.Console.WriteLine("data saved to ISS");
                     System.Console.WriteLine("calibrate_xtalk64 PASS    {0}kcps/SPAD    {1}mm", signalrate, Distance);
                 }
                 else

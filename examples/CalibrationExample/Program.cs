@@ -1,6 +1,7 @@
 // Example: the ISH platform of Calibration_Lib on the Heci stand-in: the sensor hub is a temporary
-// folder ($HECI_SENSOR_DIR) whose sensor sees a target at 612 mm with 4 mm of ranging error; an
-// offset calibration at 600 mm measures that error and saves it to the ISS.
+// folder ($HECI_SENSOR_DIR) whose sensor reads 616 mm (a target at 612 mm, 4 mm of ranging error);
+// an offset calibration at 600 mm measures the 16 mm between that reading and the offset height and
+// saves it to the ISS.
 // Run with the stand-ins' environment (source stubs/env.sh).
 using System;
 using System.IO;

@@ -1,7 +1,9 @@
 // Stand-in for C# firmware plug-ins (not real ones): one class per interface version of
 // IXVEVO.FirmwareInstall. Each class's packaged firmware is described by "<Class>.package" beside
 // this assembly (name=, version=a.b.c.d, date=yyyy-mm-dd, and fail=MESSAGE to make every call
-// fail); what is installed is kept in "<Class>.installed", what is staged in "<Class>.staged".
+// fail); what is installed is kept in "<Class>.installed", what is staged in "<Class>.staged":
+// version.<instance id>= for the device instance that SetInstID named (one per monitor), else the
+// shared version=.
 // Install copies the packaged version when it is newer than the installed one, or always when forced.
 // The 2.2 class, first in this assembly, also serves as a turn-on control (WakeUpComponents).
 using System;
@@ -15,6 +17,10 @@ namespace FirmwarePlugin
 {
     public abstract class PackagedFirmware
     {
+        protected string InstID = "";
+
+        private string VersionKey => InstID == "" ? "version" : "version." + InstID;
+
         protected string File(string kind) =>
             Path.Combine(Path.GetDirectoryName(GetType().Assembly.Location), GetType().Name + "." + kind);
 
@@ -57,7 +63,9 @@ namespace FirmwarePlugin
             var info = PackagedFirmwareInfo();
             if (info.Result != ZALRARIO_RESULT.SUCCESS)
                 return info;
-            if (!Read(kind).TryGetValue("version", out var version) || !FirmwareVersion.TryParse(version, out info.Version))
+            var state = Read(kind);
+            if (!(state.TryGetValue(VersionKey, out var version) || state.TryGetValue("version", out version)) ||
+                !FirmwareVersion.TryParse(version, out info.Version))
             {
                 info.Version = new FirmwareVersion(0, 0, 0, 0);
                 info.Result = ZALRARIO_RESULT.NOT_FOUND;
@@ -76,7 +84,9 @@ namespace FirmwarePlugin
             var current = Current(kind);
             if (!force && current.Result == ZALRARIO_RESULT.SUCCESS && current.Version >= packaged.Version)
                 return current;
-            System.IO.File.WriteAllText(File(kind), "version=" + packaged.Version + Environment.NewLine);
+            var state = Read(kind);
+            state[VersionKey] = packaged.Version.ToString();
+            System.IO.File.WriteAllLines(File(kind), state.Select(p => p.Key + "=" + p.Value));
             return packaged;
         }
 
@@ -90,8 +100,6 @@ namespace FirmwarePlugin
     /// <summary>Interface version 2.2: options (stage, force, device instance).</summary>
     public class FirmwarePluginV22 : PackagedFirmware, IFirmwareInstall22
     {
-        public string InstID { get; private set; } = "";
-
         public FirmwareInfo PackagedFirmwareInfo(FirmwareOption option) => PackagedFirmwareInfo();
 
         public FirmwareInfo InstalledFirmwareInfo(FirmwareOption option) => InstalledFirmwareInfo();

@@ -58,10 +58,7 @@ namespace Windows7.Sensors
         public SensorDataReport(IDictionary<PropertyKey, object> values)
         {
             _values = values;
-            TimeStamp = DateTime.Now;
         }
-
-        public DateTime TimeStamp { get; }
 
         public object GetDataField(PropertyKey key) => _values[key];
     }

@@ -1,6 +1,6 @@
 // Stand-in for System.Management (WMI) where Windows is absent (not the real library; Mono's
 // throws NotImplementedException). Answers "SELECT * FROM Win32_USBHub | Win32_PnPEntity
-// [WHERE Prop LIKE '...' | Prop = '...' [AND ...]]" from the machine's USB devices in sysfs; the
+// [WHERE Prop LIKE '...' [AND ...]]" from the machine's USB devices in sysfs; the
 // folder read is $USB_SYSFS_ROOT, else /sys/bus/usb/devices, so a test can lay out devices.
 using System;
 using System.Collections;
@@ -53,7 +53,7 @@ namespace System.Management
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         private static readonly Regex Condition = new Regex(
-            @"^\s*(?<prop>\w+)\s*(?<op>like|=)\s*'(?<value>(\\.|[^'\\])*)'\s*$", RegexOptions.IgnoreCase);
+            @"^\s*(?<prop>\w+)\s*like\s*'(?<value>(\\.|[^'\\])*)'\s*$", RegexOptions.IgnoreCase);
 
         private readonly string _query;
 
@@ -81,9 +81,7 @@ namespace System.Management
             if (!match.Success)
                 throw new ManagementException("Invalid condition: " + text);
             var value = Regex.Replace(match.Groups["value"].Value, @"\\(.)", "$1");
-            var pattern = match.Groups["op"].Value == "="
-                ? "^" + Regex.Escape(value) + "$"
-                : "^" + string.Concat(value.Select(c => c == '%' ? ".*" : c == '_' ? "." : Regex.Escape(c.ToString()))) + "$";
+            var pattern = "^" + string.Concat(value.Select(c => c == '%' ? ".*" : c == '_' ? "." : Regex.Escape(c.ToString()))) + "$";
             var property = match.Groups["prop"].Value;
             return o => Regex.IsMatch(Convert.ToString(o.GetPropertyValue(property)), pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
@@ -122,7 +120,6 @@ namespace System.Management
                     ["DeviceID"] = id,
                     ["PNPDeviceID"] = id,
                     ["Caption"] = caption,
-                    ["Name"] = caption,
                 });
             }
         }

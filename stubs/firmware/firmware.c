@@ -1,9 +1,11 @@
 /*
  * Stand-in for a native firmware-install library (not a real one): the ZALRARIO_* exports that
  * IXVEVO's FirmwareC calls. The packaged firmware is described by "<library>.package" beside it
- * (name=, version=a.b.c.d, date=yyyy-mm-dd, and fail=MESSAGE to make every call fail); the
- * installed version is kept in "<library>.installed" (version=), a staged one in "<library>.staged".
- * Install copies the packaged version to the installed one when it is newer, or always when forced.
+ * (name=, version=a.b.c.d, date=yyyy-mm-dd, interface=1|2, default 2, and fail=MESSAGE to make every
+ * call fail); the installed version is kept in "<library>.installed", a staged one in
+ * "<library>.staged": version.<instance id>= for the device instance that ZALRARIO_SetInstID named
+ * (one per monitor), else the shared version=. Install copies the packaged version to the installed
+ * one when it is newer, or always when forced.
  * As a turn-on library, ZALRARIO_WakeUpComponents records awake=0|1 in "<library>.turnon".
  */
 #include <stdint.h>
@@ -58,11 +60,22 @@ static int packaged(ZALRARIO_FIRMWARE_INFO *fi)
     return 1;
 }
 
+static char inst_id[256];
+
+/* The key of the device instance's version in a state file. */
+static const char *version_key(void)
+{
+    static char key[300];
+    snprintf(key, sizeof key, *inst_id ? "version.%s" : "version", inst_id);
+    return key;
+}
+
 static int installed(ZALRARIO_FIRMWARE_INFO *fi, const char *which)
 {
     char text[256];
     int v[4];
-    if (!kv_get(which, "version", text, sizeof text) || !kv_version(text, v))
+    if (!(kv_get(which, version_key(), text, sizeof text) || kv_get(which, "version", text, sizeof text)) ||
+        !kv_version(text, v))
         return 0;
     memcpy(fi->version, v, sizeof v);
     return 1;
@@ -76,7 +89,17 @@ static int compare(const int a[4], const int b[4])
     return 0;
 }
 
-int ZALRARIO_InterfaceVersion(void) { return 2; }
+int ZALRARIO_InterfaceVersion(void)
+{
+    char text[16];
+    return kv_get("package", "interface", text, sizeof text) ? atoi(text) : 2;
+}
+
+int ZALRARIO_SetInstID(const char *id)
+{
+    snprintf(inst_id, sizeof inst_id, "%s", id ? id : "");
+    return 0;
+}
 
 int ZALRARIO_Initialize(void **handle)
 {
@@ -117,7 +140,7 @@ static void put(ZALRARIO_FIRMWARE_INFO *fi, const char *which)
         return;
     }
     snprintf(text, sizeof text, "%d.%d.%d.%d", fi->version[0], fi->version[1], fi->version[2], fi->version[3]);
-    if (!kv_set(which, "version", text)) {
+    if (!kv_set(which, version_key(), text)) {
         fi->result = FAILED;
         set_text(fi->errMsg, 1024, "cannot write the installed firmware");
     }

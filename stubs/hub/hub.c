@@ -69,8 +69,6 @@ int GL_AttachDevice(void)
     return monitors() > 0 ? set_state_int("attached", 1) : ERR_NO_DEVICE;
 }
 
-int GL_ReAttachDevice(void) { return GL_AttachDevice(); }
-
 int GL_Finalize(void) { return set_state_int("attached", 0); }
 
 int GL_Clean(void)

@@ -125,11 +125,6 @@ static const char *next_line(const char *p, struct ini_line *l)
     } else if (n && *p != ';' && *p != '#' && (eq = memchr(p, '=', n))) {
         l->key = trim(p, eq, &l->key_len);
         l->value = trim(eq + 1, p + n, &l->value_len);
-        if (l->value_len >= 2 && ((l->value[0] == '"' && l->value[l->value_len - 1] == '"') ||
-                                  (l->value[0] == '\'' && l->value[l->value_len - 1] == '\''))) {
-            l->value++;
-            l->value_len -= 2;
-        }
     }
     return l->end;
 }
@@ -162,7 +157,6 @@ uint32_t GetPrivateProfileString(const char *section, const char *key, const cha
     return (uint32_t)found_len;
 }
 
-/* key NULL removes the section, value NULL removes the key, as the Windows call does. */
 int64_t WritePrivateProfileString(const char *section, const char *key, const char *value,
                                   const char *path)
 {
@@ -183,14 +177,12 @@ int64_t WritePrivateProfileString(const char *section, const char *key, const ch
             sec_end = l.start;
         if (header && !sec_start && same(l.section, l.section_len, section))
             sec_start = l.start;
-        if (!header && sec_start && !sec_end && key && l.key && same(l.key, l.key_len, key))
+        if (!header && sec_start && !sec_end && l.key && same(l.key, l.key_len, key))
             cut_from = l.start, cut_to = l.end;
     }
     if (sec_start && !sec_end)
         sec_end = text + strlen(text);
-    if (sec_start && !key)
-        cut_from = sec_start, cut_to = sec_end;
-    else if (sec_start && cut_from == cut_to)
+    if (sec_start && cut_from == cut_to)
         cut_from = cut_to = sec_end;
     p = unix_path(path);
     f = fopen(p, "wb");
@@ -200,13 +192,11 @@ int64_t WritePrivateProfileString(const char *section, const char *key, const ch
         return 0;
     }
     fwrite(text, 1, (size_t)(cut_from - text), f);
-    if (key && value) {
-        if (cut_from > text && cut_from[-1] != '\n')
-            fputc('\n', f);
-        if (!sec_start)
-            fprintf(f, "[%s]\n", section);
-        fprintf(f, "%s=%s\n", key, value);
-    }
+    if (cut_from > text && cut_from[-1] != '\n')
+        fputc('\n', f);
+    if (!sec_start)
+        fprintf(f, "[%s]\n", section);
+    fprintf(f, "%s=%s\n", key, value);
     fputs(cut_to, f);
     fclose(f);
     free(text);

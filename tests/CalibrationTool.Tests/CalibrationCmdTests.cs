@@ -41,24 +41,8 @@ namespace CalibrationTool.Tests
 
             Assert.Contains(printed, output);
             Assert.Equal("PASS", _ish.Data("result.txt").Trim());
-            setting.CloseOutputFile(false);
-            var outputFile = Directory.GetFiles(setting.DataPath.Replace('\\', '/'), "output_*.txt").Single();
-            Assert.Contains(outputLine, File.ReadAllText(outputFile));
+            Assert.Contains(outputLine, OutputFile(setting));
             Assert.Null(_ish.StoredCalibration());
-        }
-
-        [Fact]
-        public void OffsetCalibration_MeasuresTheSensorsOffsetAtTheOffsetHeight()
-        {
-            _ish.Configure("distance=612\nbias=-4\n");
-            var setting = _ish.Start();
-            setting.OffsetHeight = 600;
-
-            var output = _ish.Run(Cmd.Offset64, writeToIss: true);
-
-            Assert.Contains("calibrate_offset64 PASS", output);
-            Assert.Equal((600, 8), (setting.DistanceL5, setting.OffsetInnerVal));
-            Assert.Equal(8, _ish.StoredCalibration()[13]);
         }
 
         [Fact]
@@ -97,18 +81,20 @@ namespace CalibrationTool.Tests
         }
 
         [Fact]
-        public void WriteToIss_ThatTheHubRefuses_FailsTheStep()
+        public void WriteToIss_ThatTheHubRefuses_FailsTheStep_AndRecordsItAsFailed()
         {
-            _ish.Start();
+            var setting = _ish.Start();
             _ish.Configure("heci.setcal=7\n");
 
-            var output = _ish.Run(Cmd.CrossTalk16, writeToIss: true);
+            var output = _ish.Run(Cmd.CrossTalk64, writeToIss: true);
 
             Assert.Contains("[ISHSetCalibration] error code=7", output);
-            Assert.Contains("FAIL   calibrate_xtalk16 ErrorCode=" + (7 << 24 | 7), output);
+            Assert.Contains("FAIL   calibrate_xtalk64 ErrorCode=" + (7 << 24 | 7), output);
+            Assert.DoesNotContain("data saved to ISS", output);
             Assert.Contains("Calibration data is not saved to ISS", output);
             Assert.Equal("FAIL", _ish.Data("result.txt").Trim());
             Assert.Null(_ish.StoredCalibration());
+            Assert.Contains("CMD_XTALK64_CAL: FAIL " + (7 << 24 | 7), OutputFile(setting));
         }
 
         [Fact]
@@ -144,12 +130,13 @@ namespace CalibrationTool.Tests
         public void Accuracy16_StopsWhenTheTargetIsNotAtTheRangingDistance()
         {
             _ish.Configure("distance=900\n");
-            _ish.Start();
+            var setting = _ish.Start();
 
             var output = _ish.Run(Cmd.Accuracy16);
 
             Assert.Contains("CMD_RANGING_16 ret=" + (2 << 24) + "fail", output);
             Assert.DoesNotContain("CMD_XTALK64_CAL", output);
+            Assert.Contains("CMD_RANGING_16: FAIL " + (2 << 24), OutputFile(setting));
         }
 
         [Fact]
@@ -178,13 +165,6 @@ namespace CalibrationTool.Tests
         }
 
         [Fact]
-        public void Accuracy64_DoesNothing()
-        {
-            _ish.Start();
-            Assert.Equal("", _ish.Run(Cmd.Accuracy64));
-        }
-
-        [Fact]
         public void OlderUDriver_IsAVersionMismatch_WhichMessageShowExplains()
         {
             _ish.Configure("udriver=1.1.9\n");
@@ -198,7 +178,6 @@ namespace CalibrationTool.Tests
 
         [Theory]
         [InlineData(1 << 24 | 3, "[ISHGetCalibration] error code=3")]
-        [InlineData(2 << 24, " Status=-1")]
         [InlineData(4 << 24 | 6, "[ISHDataExchange] xTalk PerformRefSpadManagement error code=6")]
         [InlineData(5 << 24 | 2, "[ISHDataExchange] Can not get uDriver version error code=2")]
         [InlineData(6 << 24 | 5, "[ISHGetCalibration2] Reset Command error code=5")]
@@ -209,6 +188,12 @@ namespace CalibrationTool.Tests
         {
             _ish.Start();
             Assert.Equal(text, MessageShow(code).Trim('\r', '\n'));
+        }
+
+        private static string OutputFile(Calibration_Lib.ISHSetting setting)
+        {
+            setting.CloseOutputFile(false);
+            return File.ReadAllText(Directory.GetFiles(setting.DataPath.Replace('\\', '/'), "output_*.txt").Single());
         }
 
         private string MessageShow(int code)

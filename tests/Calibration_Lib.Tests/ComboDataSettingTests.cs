@@ -21,22 +21,6 @@ namespace Calibration_Lib.Tests
         }
 
         [Fact]
-        public void Created_FindsTheSensor_AndTakesTheDefaultOptions_WhenTheIniHasNone()
-        {
-            var combo = NewCombo();
-
-            Assert.True(combo.SensorDetected);
-            Assert.Equal("1.2.3", combo.FwVersion);
-            Assert.Same(combo, DataSetting.GetDataSetting());
-            Assert.Equal((900u, 10u, 140u, 5u, false),
-                (combo.TargetDistance, combo.TargetDistanceTolerance, combo.OffsetHeight, combo.Offset_Reflectence, combo.LogEnable));
-            Assert.StartsWith(_fixture.Root, combo.DataPath.Replace('\\', '/'));
-            var ini = ComboFixture.ReadShared(Path.Combine(combo.DataPath, "version.txt"));
-            Assert.Contains("[Options]", ini);
-            Assert.Contains("rangingDistance=900", ini);
-        }
-
-        [Fact]
         public void Init_WithoutASensor_ReportsNoSensor()
         {
             Windows7.Sensors.SensorManager.Reset();

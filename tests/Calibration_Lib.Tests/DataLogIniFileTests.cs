@@ -85,12 +85,12 @@ namespace Calibration_Lib.Tests
         }
 
         [Fact]
-        public void IniFile_WriteThatFails_Throws()
+        public void IniFile_WriteThatFails_DoesNotThrow_SoTheSettingsStillStart()
         {
             var ini = new IniFile(Path.Combine(_root, "no", "such", "folder.ini"));
 
-            var ex = Assert.Throws<Error<IniFile.ErrorCode>>(() => ini.IniWriteValue("Options", "Distance", "1"));
-            Assert.Equal(IniFile.ErrorCode.WriteError, ex.Code);
+            ini.IniWriteValue("Options", "Distance", "1");
+            Assert.False(File.Exists(ini.path));
         }
     }
 }

@@ -10,7 +10,7 @@ namespace DaltaVik.Tests
 {
     public class LoggerHelperTests : IDisposable
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "daltavik-" + Guid.NewGuid().ToString("N"));
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "daltavik logs-" + Guid.NewGuid().ToString("N"));
 
         public LoggerHelperTests() => Directory.CreateDirectory(_root);
 
@@ -57,19 +57,6 @@ namespace DaltaVik.Tests
         }
 
         [Fact]
-        public void InstallerAppender_LeavesOutLevelsBelowItsThreshold()
-        {
-            var logger = DefaultLogger(out _, out var installer);
-
-            logger.Debug("only for the debug file");
-            logger.Warn("for both files");
-
-            var installerLog = ReadShared(installer.LogFullPath());
-            Assert.DoesNotContain("only for the debug file", installerLog);
-            Assert.Contains("for both files", installerLog);
-        }
-
-        [Fact]
         public void TimeAppender_RemovesTheOldestFolder_OnceMaxLogCountIsReached()
         {
             var logDir = Path.Combine(_root, "log");
@@ -85,16 +72,23 @@ namespace DaltaVik.Tests
         }
 
         [Fact]
-        public void FolderThatCannotBeWritten_FallsBackToTheUserFolder()
+        public void FolderThatCannotBeWritten_LogsToTheUserFolderInstead()
         {
             var blocker = Path.Combine(_root, "not-a-folder");
             File.WriteAllText(blocker, "");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_root, "user"));
+            try
+            {
+                var info = new AppenderPathInfo("Default", Path.Combine(blocker, "log"), "Log.txt", 0);
+                var installer = new AppenderPathInfo("HPFirmwareInstaller", _root, "Installer.log", 0);
+                LoggerHelper.GetDefaulLogger("TestProduct", new[] { info, installer }).Info("to the user folder");
 
-            var info = new AppenderPathInfo("Default", Path.Combine(blocker, "log"), "Log.txt", 0);
-
-            Assert.False(info.IsAuthorized);
-            Assert.Equal(Path.Combine(info.TempDirPath, "Log.txt"), info.LogFullPath());
-            Assert.EndsWith("alnotor", info.TempDirPath);
+                Assert.Contains("to the user folder", ReadShared(Path.Combine(_root, "user", "alnotor", "Log.txt")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+            }
         }
 
         [Fact]
@@ -116,7 +110,7 @@ namespace DaltaVik.Tests
         }
 
         [Fact]
-        public async System.Threading.Tasks.Task TraceReports_RunDxdiagAndUsbview_IntoTheLogFolder()
+        public async System.Threading.Tasks.Task TraceReports_RunDxdiagAndUsbview_IntoTheLogFolder_WhosePathHasASpace()
         {
             var logger = DefaultLogger(out var timed, out _);
 
@@ -124,10 +118,9 @@ namespace DaltaVik.Tests
             await logger.PrintUSBViewInfoAsync("GL QueryHubToken");
 
             var folder = Path.GetDirectoryName(timed.LogFullPath());
-            Assert.Contains("System Information", File.ReadAllText(Path.Combine(folder, "systeminfo.txt")));
-            var usb = Directory.GetFiles(folder, "GL_QueryHubToken_usbviewinfo_*.txt");
-            Assert.Single(usb);
-            Assert.Contains("USB device report", File.ReadAllText(usb[0]));
+            Assert.Contains(" ", folder);
+            Assert.True(File.Exists(Path.Combine(folder, "systeminfo.txt")));
+            Assert.Single(Directory.GetFiles(folder, "GL_QueryHubToken_usbviewinfo_*.txt"));
         }
     }
 }

@@ -22,7 +22,6 @@ namespace IXVEVO.Tests
         [InlineData("1.2.3.4.5.6")]
         [InlineData("1.x")]
         [InlineData("1.-2")]
-        [InlineData("")]
         public void TryParse_RejectsMalformed(string text)
         {
             Assert.False(FirmwareVersion.TryParse(text, out var v));

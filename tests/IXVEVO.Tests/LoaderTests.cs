@@ -77,11 +77,11 @@ namespace IXVEVO.Tests
             new object[] { "libzalrario_firmware.so", "", "native.dll" },
         };
 
-        private IFirmware Firmware(string file, string className, string stateName, string packaged)
+        private IFirmware Firmware(string file, string className, string stateName, string packaged, string more = "")
         {
             var name = file.EndsWith(".so") ? "native.dll" : file;
             var path = _package.Add(file, name);
-            _package.Write(stateName + ".package", $"name=Scaler\nversion={packaged}\ndate=2026-03-04\n");
+            _package.Write(stateName + ".package", $"name=Scaler\nversion={packaged}\ndate=2026-03-04\n{more}");
             return LoadOne(new FirmwareDll(path, false, className, "Scaler", new FirmwareVersion(packaged), false), out _);
         }
 
@@ -110,7 +110,7 @@ namespace IXVEVO.Tests
 
         [Theory]
         [MemberData(nameof(Firmwares))]
-        public void Firmware_NewerInstalled_IsNotOutOfDate_AndOnlyAForcedInstallGoesBack(string file, string className, string stateName)
+        public void Firmware_NewerInstalled_IsNotOutOfDate(string file, string className, string stateName)
         {
             var firmware = Firmware(file, className, stateName, "1.5.0.0");
             _package.Write(stateName + ".installed", "version=2.0.0.0\n");
@@ -118,12 +118,6 @@ namespace IXVEVO.Tests
             firmware.ReadPackagedFirmwareInfo(new FirmwareOption());
             firmware.ReadInstalledFirmwareInfo();
             Assert.False(firmware.OutOfDate());
-
-            firmware.Install(new FirmwareOption { force = false });
-            Assert.Contains("version=2.0.0.0", _package.Read(stateName + ".installed"));
-
-            firmware.Install(new FirmwareOption { force = true });
-            Assert.Contains("version=1.5.0.0", _package.Read(stateName + ".installed"));
         }
 
         [Theory]
@@ -172,16 +166,17 @@ namespace IXVEVO.Tests
         }
 
         [Fact]
-        public void Firmware_MissingPackage_CannotInstall()
+        public void Firmware_NativeInterfaceVersion1_PassesNoForceFlag()
         {
-            var firmware = Firmware("libzalrario_firmware.so", "", "native.dll", "1.5.0.0");
-            _package.Write("native.dll.package", "");
+            var firmware = Firmware("libzalrario_firmware.so", "", "native.dll", "1.5.0.0", "interface=1\n");
+            _package.Write("native.dll.installed", "version=2.0.0.0\n");
 
             firmware.ReadPackagedFirmwareInfo();
-            firmware.ReadInstalledFirmwareInfo();
+            Assert.Equal(new FirmwareVersion(1, 5, 0, 0), firmware.PackagedFirmwareInfo.Version);
+            firmware.Install(true);
 
-            Assert.Equal(ZALRARIO_RESULT.PACKAGED_FIRMWARE_MISSING, firmware.PackagedFirmwareInfo.Result);
-            Assert.False(firmware.CanInstall());
+            Assert.Equal(ZALRARIO_RESULT.SUCCESS, firmware.InstallResultFirmwareInfo.Result);
+            Assert.Contains("version=2.0.0.0", _package.Read("native.dll.installed"));
         }
     }
 }

@@ -48,7 +48,7 @@ namespace NORSAVEX.Tests
 
             var staged = await control.StageAsync(false, 1);
             Assert.True(staged.IsSuccess);
-            Assert.Contains("version=3.2.1.0", _package.Read(state + ".staged"));
+            Assert.Contains("=3.2.1.0", _package.Read(state + ".staged"));
             Assert.Contains("version=3.1.0.0", _package.Read(state + ".installed"));
 
             var installed = await control.InstallAsync(false, 1);

@@ -133,10 +133,9 @@ namespace Calibration_Lib
                     ret = Exchange(cmdType, ERR_XTALK_REFSPAD, out payload);
                     if (payload.Length >= 36)
                         Buffer.BlockCopy(payload, 0, m_refSpad, 0, 36);
-                    Record(cmdType, ret, "refspad=" + string.Join(" ", m_refSpad));
                     if (ret == 0 && cmdType == CMD_TYPE.CMD_REFSPAD_CAL)
                         ret = SaveToISS(blob => Array.Copy(m_refSpad, 0, blob, (int)CalBlob.RefSpad, 9));
-                    return ret;
+                    return Record(cmdType, ret, "refspad=" + string.Join(" ", m_refSpad));
 
                 case CMD_TYPE.CMD_XTALK16_CAL:
                 case CMD_TYPE.CMD_XTALK64_CAL:
@@ -144,7 +143,7 @@ namespace Calibration_Lib
                     m_xtalkResult = m_SignalRateL5;
                     if (ret == 0)
                         ret = SaveToISS(blob => blob[(int)(cmdType == CMD_TYPE.CMD_XTALK16_CAL ? CalBlob.Xtalk16 : CalBlob.Xtalk64)] = m_value);
-                    return ret;
+                    return Record(cmdType, ret, Measured());
 
                 case CMD_TYPE.CMD_OFFSET16_CAL:
                 case CMD_TYPE.CMD_OFFSET64_CAL:
@@ -152,10 +151,10 @@ namespace Calibration_Lib
                     m_inner_offset_mm = m_outer_offset_mm = (short)m_value;
                     if (ret == 0)
                         ret = SaveToISS(blob => blob[(int)(cmdType == CMD_TYPE.CMD_OFFSET16_CAL ? CalBlob.Offset16 : CalBlob.Offset64)] = m_value);
-                    return ret;
+                    return Record(cmdType, ret, Measured());
 
                 case CMD_TYPE.CMD_NVM16_OFFSET:
-                    return Measure(cmdType, ERR_OFFSET, out payload);
+                    return Record(cmdType, Measure(cmdType, ERR_OFFSET, out payload), Measured());
 
                 case CMD_TYPE.CMD_RANGING_16:
                 case CMD_TYPE.CMD_RANGING_64:
@@ -163,17 +162,15 @@ namespace Calibration_Lib
                     ret = Measure(cmdType, ERR_OFFSET, out payload);
                     if (ret == 0 && !m_skiprangecheck && !InRange())
                         ret = ERR_STATUS << 24;
-                    return ret;
+                    return Record(cmdType, ret, Measured());
 
                 case CMD_TYPE.CMD_ChangeMode:
                     ret = Exchange(cmdType, ERR_STATUS, out payload);
-                    Record(cmdType, ret, "");
-                    return ret;
+                    return Record(cmdType, ret, "");
 
                 case CMD_TYPE.CMD_RESET:
                     ret = Exchange(cmdType, ERR_RESET, out payload);
-                    Record(cmdType, ret, "");
-                    return ret;
+                    return Record(cmdType, ret, "");
             }
             return base.RunCommand(cmdType);
         }
@@ -208,8 +205,12 @@ namespace Calibration_Lib
                 m_ambientRateL5 = m_rangingAmbientRate = BitConverter.ToInt32(payload, 8) / 100f;
                 m_value = m_rangingStatus = BitConverter.ToInt32(payload, 12);
             }
-            Record(cmdType, ret, "distance=" + m_RangeL5 + "mm signal=" + m_SignalRateL5.ToString("0.00") + "kcps value=" + m_value);
             return ret;
+        }
+
+        private string Measured()
+        {
+            return "distance=" + m_RangeL5 + "mm signal=" + m_SignalRateL5.ToString("0.00") + "kcps value=" + m_value;
         }
 
         /// <summary>
@@ -297,8 +298,8 @@ namespace Calibration_Lib
             m_DebugStreamWriter1.Flush();
         }
 
-        /// <summary>Writes a step's outcome to the output file and, with LogEnable, to the data log.</summary>
-        private void Record(CMD_TYPE cmdType, int ret, string values)
+        /// <summary>Writes a step's outcome to the output file and, with LogEnable, to the data log; returns it.</summary>
+        private int Record(CMD_TYPE cmdType, int ret, string values)
         {
             CreateOutputFile();
             m_OutputStreamWriter.WriteLine(cmdType + ": " + (ret == 0 ? "PASS" : "FAIL " + ret) + " " + values);
@@ -316,6 +317,7 @@ namespace Calibration_Lib
                     Value = m_value
                 });
             }
+            return ret;
         }
 
         /// <summary>Opens a new output file unless one is open.</summary>

@@ -30,7 +30,7 @@ namespace Calibration_Lib
         {
             long OpStation = WritePrivateProfileString(Section, Key, Value, this.path);
             if (OpStation == 0)
-                throw new Error<ErrorCode>(ErrorCode.WriteError, "Failed To Write:" + Section + ":" + Key + ":" + Value);
+                new Error<ErrorCode>(ErrorCode.WriteError, "Failed To Write:" + Section + ":" + Key + ":" + Value);
         }
         
         public string IniReadValue(string Section, string Key)

@@ -61,6 +61,28 @@ namespace NORSAVEX.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
+        public async Task TwoMonitors_InstallOnOne_TheOtherKeepsItsVersion(bool managed)
+        {
+            var (path, state) = Firmware(managed, "3.2.1.0");
+            _package.Write(state + ".installed", "version=3.1.0.0\n");
+
+            // As the program takes the monitors in turn: each one's instance id, initialise, its calls.
+            async Task<IFirmwareControl> Monitor(string serial)
+            {
+                var control = Create(path);
+                Assert.True(control.SetInstID($@"USB\VID_03F0&PID_1000\{serial}&1", default).IsSuccess);
+                Assert.True((await control.InitializeAsync(1)).IsSuccess);
+                return control;
+            }
+            Assert.True((await (await Monitor("CN0001")).InstallAsync(false, 1)).IsSuccess);
+
+            Assert.Equal("3.1.0.0", (await (await Monitor("CN0002")).GetInstalledFirmwareInfoAsync(1)).Data.FWVersion.ToString());
+            Assert.Equal("3.2.1.0", (await (await Monitor("CN0001")).GetInstalledFirmwareInfoAsync(1)).Data.FWVersion.ToString());
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
         public async Task FirmwareControl_OnlyAForcedInstallGoesBack(bool managed)
         {
             var (path, state) = Firmware(managed, "3.2.1.0");

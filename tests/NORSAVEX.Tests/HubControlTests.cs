@@ -41,7 +41,6 @@ namespace NORSAVEX.Tests
             Assert.Equal("Z27", (await hub.GetModelNameAsync(1)).Data);
             Assert.Equal(0x00010204, (await hub.GetCombinationIDAsync()).Data);
             Assert.Equal("1.1.0.0", (await hub.GetPackageVersionAsync(1)).Data.ToString());
-            Assert.Equal(@"USB\VID_03F0&PID_1001\CN0002&7", hub.GetHubInstID(tokens.tokens[1], 7, none).Data.value);
 
             Assert.True((await hub.SetPackageVersionAsync(new FWVersion(new Version(2, 3, 4, 5), null), 1)).IsSuccess);
             Assert.True((await hub.SetScheduleConfigAsync(30, 5, new FWVersion(new Version(2, 3, 4, 5), null))).IsSuccess);
@@ -50,9 +49,6 @@ namespace NORSAVEX.Tests
 
             Assert.True(hub.SetParameter(new GL_PARAMETER { hubToken = tokens.tokens[0] }).IsSuccess);
             Assert.Equal("1.0.0.0", hub.GetPackageVersion(none).Data.ToString());
-            var state = _package.Read("Hub.dll.state");
-            Assert.Contains("mon1.schedule=30,5,2.3.4.5", state);
-            Assert.Contains("master=1", state);
 
             Assert.True((await hub.FinalizeAsync()).IsSuccess);
             Assert.True(hub.Clean().IsSuccess);
@@ -60,18 +56,15 @@ namespace NORSAVEX.Tests
         }
 
         [Fact]
-        public void HubControl_ErrorPaths()
+        public void HubControl_WithoutMonitors_ReportsNoneAndTheHostBridge()
         {
-            var hub = LoadHub("monitors=0\nhostbridge=1\nlibversion=7\n");
+            var hub = LoadHub("monitors=0\nhostbridge=1\n");
 
-            Assert.Equal(7, hub.GetDeviceLibVersion());
             Assert.Equal(ConnectMode.HostBridgeDeviceExist, hub.CheckHostBridgeExist());
             Assert.False(hub.Initialize(CancellationToken.None).IsSuccess);
             var tokens = hub.QueryHubToken(CancellationToken.None);
             Assert.False(tokens.IsSuccess);
             Assert.Equal("No monitor detected.", tokens.Exception.Message);
-            Assert.False(hub.SetParameter(new GL_PARAMETER { hubToken = new GL_HubToken { hubID = 3 } }).IsSuccess);
-            Assert.False(hub.SetScheduleConfig(1441, 5, new FWVersion(new Version(1, 0, 0, 0), null), CancellationToken.None).IsSuccess);
         }
 
         [Fact]

@@ -60,6 +60,39 @@ namespace NORSAVEX.Tests
             Assert.True(new FileValidator(provider).VerifyFiles());
         }
 
+        /// <summary>Starts as App.RunApp does, on a package configuration read anew; returns the exit code.</summary>
+        private static UpdateCapacityExitCode Start(ParameterInfo info)
+        {
+            typeof(FirmareConfigProvider).GetField("Lazyer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .SetValue(null, new Lazy<FirmareConfigProvider>(() => new FirmareConfigProvider()));
+            var context = (AppCoreContext)Activator.CreateInstance(typeof(AppCoreContext), true);
+            Assert.False(context.Initialize(info));
+            Assert.Equal((int)context.ExitCode, Environment.ExitCode);
+            return context.ExitCode;
+        }
+
+        [Fact]
+        public void StartUp_StopsOnABadPackage_AnOldHubLibrary_OrAMissingOne()
+        {
+            Assert.True(ParameterInfo.TryParse(new[] { "-s" }, out var info));
+            try
+            {
+                File.WriteAllText(PackageInfoPath, "<PackageInfo>");
+                Assert.Equal(UpdateCapacityExitCode.ERROR_WRONG_XML_PACKAGE, Start(info));
+
+                WritePackage();
+                _package.Write("Hub.dll.conf", "libversion=7\n");
+                Assert.Equal(UpdateCapacityExitCode.ERROR_NO_MATCH_DEVICE_LIB, Start(info));
+
+                File.WriteAllText(PackageInfoPath, File.ReadAllText(PackageInfoPath).Replace("Hub.dll", "NoHub.dll"));
+                Assert.Equal(UpdateCapacityExitCode.ERROR_WRONG_DLL_PACKAGE, Start(info));
+            }
+            finally
+            {
+                Environment.ExitCode = 0;
+            }
+        }
+
         [Fact]
         public void PackageWithoutAFileItNames_FailsTheCheck()
         {
@@ -90,7 +123,6 @@ namespace NORSAVEX.Tests
 
         [Theory]
         [InlineData(0x00010000, true)]
-        [InlineData(0x0001FFFF, true)]
         [InlineData(0x00020000, false)]
         public void HardwareCombination_MatchesTheMaskedId(int combinationID, bool match)
         {

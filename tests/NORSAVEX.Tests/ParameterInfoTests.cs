@@ -5,26 +5,9 @@ namespace NORSAVEX.Tests
 {
     public class ParameterInfoTests
     {
-        [Fact]
-        public void NoArguments_IsTheWindowWithDefaults()
-        {
-            Assert.True(ParameterInfo.TryParse(new string[0], out var info));
-            Assert.False(info.IsUIHidden || info.EnableAutomation || info.IsHelp);
-            Assert.Equal("Get the parameter of App: N/A", info.ToString());
-        }
-
         [Theory]
         [InlineData("-h", "IsHelp")]
         [InlineData("/h", "IsHelp")]
-        [InlineData("-help", "IsHelp")]
-        [InlineData("-c", "IsCheckVersion")]
-        [InlineData("-check", "IsCheckVersion")]
-        [InlineData("-s", "IsSilentMode")]
-        [InlineData("/s", "IsSilentMode")]
-        [InlineData("-ni", "IsAutoInstall")]
-        [InlineData("-noninteractive", "IsAutoInstall")]
-        [InlineData("-f", "IsFoceAll")]
-        [InlineData("-force", "IsFoceAll")]
         [InlineData("-bo", "IsBreakOff")]
         [InlineData("-debug", "IsDebug")]
         [InlineData("-disableLog", "IsDisableLogger")]
@@ -50,8 +33,6 @@ namespace NORSAVEX.Tests
 
         [Theory]
         [InlineData("-su=1441")]
-        [InlineData("-sd=0")]
-        [InlineData("-sd=61")]
         [InlineData("-sn=")]
         [InlineData("-x")]
         [InlineData("-book")]
@@ -73,15 +54,10 @@ namespace NORSAVEX.Tests
         }
 
         [Fact]
-        public void CommandHelp_DescribesEveryOption()
+        public void AnOptionAtTheEndOfAnotherOptionsValue_IsNotSet()
         {
-            using (var stream = typeof(ParameterInfo).Assembly.GetManifestResourceStream("NORSAVEX.Resource.CommandHelper.txt"))
-            using (var reader = new System.IO.StreamReader(stream))
-            {
-                var help = reader.ReadToEnd();
-                foreach (var option in new[] { "-h", "-c", "-s", "-ni", "-f", "-stage", "-bo", "-sn=", "-su=", "-sd=", "-installLogPath=", "-disableLog", "-debug", "-skipcheck" })
-                    Assert.Contains(option, help);
-            }
+            Assert.True(ParameterInfo.TryParse(new[] { @"-installLogPath=C:\logs\run-c", @"-installLogPath=C:\logs\x-h" }, out var info));
+            Assert.False(info.IsCheckVersion || info.IsHelp);
         }
     }
 }

@@ -78,7 +78,8 @@ namespace NORSAVEX.Model
             try
             {
                 token.ThrowIfCancellationRequested();
-                if (_native != null)
+                // A second initialise keeps the handle it has: it is finalised once, at Finalize.
+                if (_native != null && _handle == IntPtr.Zero)
                 {
                     _interfaceVersion = _native.InvokeMethod<ZALRARIO_InterfaceVersion>()();
                     var code = _native.InvokeMethod<ZALRARIO_Initialize>()(ref _handle);

@@ -1,7 +1,8 @@
 /*
  * Provides an attached boolean that hides an element: true collapses it and false makes it
  * visible. The default value is true, but WPF does not call the change callback for a default
- * value. An element without an explicit setting therefore keeps its own Visibility.
+ * value. An element without an explicit setting therefore keeps its own Visibility: the windows'
+ * elements start collapsed, so a bound true leaves them hidden and only false shows them.
  */
 using System.Windows;
 using System.Windows.Controls;

@@ -308,6 +308,7 @@ namespace NORSAVEX.ViewModel
         public MultiMonitorViewModel(HubDeviceCore deviceCore, ParameterInfo info)
         {
             _hubDevice = new HubDeviceViewModel(deviceCore);
+            _hubDevice.InitScheduleConfig(info.ScheduleUpdateTime, info.ScheduleDetectTime);
             _info = info;
 
             // Initialize commands
@@ -390,7 +391,7 @@ namespace NORSAVEX.ViewModel
                 ToolStatus = LanguageProvider.Current[nameof(LanguageK.Status_AllMonitorReady)];
             }
 
-            FirmwareCountPerMonitor = _hubDevice.FwListConfig.Firmwares.Length;
+            FirmwareCountPerMonitor = _hubDevice.FwListConfig?.Firmwares.Length ?? 0;
 
             NotifyPropertyChanged(nameof(HideForceAllButton));
             NotifyPropertyChanged(nameof(HideStageOption));

@@ -20,8 +20,23 @@ namespace Calibration_Lib.Tests
             public double Ratio;
         }
 
+        public class Probe { public int Id; }
+
+        public struct Marker { }
+
+        public struct Mixed
+        {
+            public string Name;
+            public decimal Price;
+            public DateTime When;
+            public Probe Inner;
+            public Marker None;
+            public string[] Tags;
+        }
+
         public struct Settings
         {
+            public int Count;
             public short Height;
             public float Gain;
             public double Scale;
@@ -45,6 +60,34 @@ namespace Calibration_Lib.Tests
         }
 
         [Fact]
+        public void DataLog_StringsDecimalsDatesNullsAndEmptyTypes_AreWrittenAsTheirValues()
+        {
+            var log = new DataLog(_root, "mixed");
+            log.open();
+            var when = new DateTime(2026, 12, 18, 15, 30, 0);
+            var row = new Mixed { Name = "Widget", Price = 2.50m, When = when, Tags = new[] { "a", null } };
+            log.addHeading(row);
+            log.addData(row);
+            log.close();
+
+            var file = Assert.Single(Directory.GetFiles(Path.Combine(_root, "DataLog"), "mixed_*.csv"));
+            Assert.Equal(new[] { "Name,Price,When,Tags[0],Tags[1]", "Widget,2.50," + when + ",a," }, File.ReadAllLines(file));
+        }
+
+        [Fact]
+        public void DataLog_ClearAfterOpeningInAFolder_EmptiesThatFile()
+        {
+            var log = new DataLog();
+            log.open(_root, "combo.csv", false);
+            log.addData(new Settings { Count = 1 });
+            log.clear();
+            log.addData(new Settings { Count = 2 });
+            log.close();
+
+            Assert.Equal(new[] { "2,0,0,0" }, File.ReadAllLines(Path.Combine(_root, "combo.csv")));
+        }
+
+        [Fact]
         public void IniFile_WritesAndReadsTypedItemsArraysAndStructs()
         {
             var ini = new IniFile(Path.Combine(_root, "settings.ini"));
@@ -52,7 +95,7 @@ namespace Calibration_Lib.Tests
             ini.WriteDataItem("Options", "Enabled", true);
             ini.WriteDataArray("Options", "Spads", new[] { 1, 22, 333 });
             ini.WriteData("Options", "Mask", "0A ff 10");
-            ini.WriteData("Tuning", new Settings { Height = 140, Gain = 2.5f, Scale = 0.125 });
+            ini.WriteData("Tuning", new Settings { Count = -3, Height = 140, Gain = 2.5f, Scale = 0.125 });
 
             uint distance = 0;
             bool enabled = false;
@@ -68,7 +111,7 @@ namespace Calibration_Lib.Tests
             Assert.Equal((900u, true), (distance, enabled));
             Assert.Equal(new[] { 1, 22 }, spads);
             Assert.Equal(new[] { 10, 255, 16 }, mask);
-            Assert.Equal(new Settings { Height = 140, Gain = 2.5f, Scale = 0.125 }, settings);
+            Assert.Equal(new Settings { Count = -3, Height = 140, Gain = 2.5f, Scale = 0.125 }, settings);
         }
 
         [Fact]

@@ -201,6 +201,8 @@ namespace Calibration_Lib
             }
             catch (Exception ex)
             {
+                dfu.Operate(DFU_API.OPERATION.LEAVE_DFU, 0);
+                dfu.CloseDFU();
                 throw new Exception(Utility.methodName() + " : " + ex.Message);
             }
 

@@ -68,7 +68,7 @@ namespace Calibration_Lib
             m_outputFile.AutoFlush = true;
 
             m_headingsWritten = false;
-            m_filename = fileName;
+            m_filename = path + "\\" + fileName;
         }
         public bool isOpen()
         {
@@ -96,13 +96,14 @@ namespace Calibration_Lib
 
         public void addHeading<T>(T data, bool start = true, bool newLine = true, string preTag ="", string postTag ="")
         {
+            if (data == null) return;
             lock (m_locker)
             {
                 if (isOpen())
                 {
                     Type dataType = data.GetType();
                     FieldInfo[] fieldInfos = dataType.GetFields();
-                    FieldInfo lastField = fieldInfos[fieldInfos.Length - 1];
+                    FieldInfo lastField = fieldInfos.Length > 0 ? fieldInfos[fieldInfos.Length - 1] : null;
 
                     foreach (FieldInfo field in fieldInfos)
                     {
@@ -116,8 +117,9 @@ namespace Calibration_Lib
                                     int subIdx = 0;
                                     foreach (var subItem in arr)
                                     {
-                                        Type subItemType = subItem.GetType();
-                                        if (subItemType.IsClass || (subItemType.IsValueType && !subItemType.IsEnum && !subItemType.IsPrimitive))
+                                        Type subItemType = subItem == null ? field.FieldType.GetElementType() : subItem.GetType();
+                                        if ((subItemType.IsClass || (subItemType.IsValueType && !subItemType.IsEnum && !subItemType.IsPrimitive))
+                                            && subItemType != typeof(string) && subItemType != typeof(decimal) && subItemType != typeof(DateTime))
                                         {
                                             Type datalogType = GetType();
 
@@ -152,7 +154,7 @@ namespace Calibration_Lib
                             {
                                 m_outputFile.Write(",");
                             }
-                            m_outputFile.Write(preTag + data + postTag);
+                            m_outputFile.Write(preTag + field.Name + postTag);
 
                             if ((field == lastField) && newLine)
                             {
@@ -163,7 +165,8 @@ namespace Calibration_Lib
                             }
 
                         }
-                        else if (field.FieldType.IsClass || (field.FieldType.IsValueType && !field.FieldType.IsEnum && !field.FieldType.IsPrimitive))
+                        else if ((field.FieldType.IsClass || (field.FieldType.IsValueType && !field.FieldType.IsEnum && !field.FieldType.IsPrimitive))
+                            && field.FieldType != typeof(decimal) && field.FieldType != typeof(DateTime))
                         {
                             Type datalogType = GetType();
 
@@ -208,7 +211,7 @@ namespace Calibration_Lib
 
                     Type dataType = data.GetType();
                     FieldInfo[] fieldInfos = dataType.GetFields();
-                    FieldInfo lastField = fieldInfos[fieldInfos.Length - 1];
+                    FieldInfo lastField = fieldInfos.Length > 0 ? fieldInfos[fieldInfos.Length - 1] : null;
 
                     foreach (FieldInfo field in fieldInfos)
                     {
@@ -222,8 +225,9 @@ namespace Calibration_Lib
                                     int idx = 0;
                                     foreach (var item in arr)
                                     {
-                                        Type itemType = item.GetType();
-                                        if (itemType.IsClass || (itemType.IsValueType && !itemType.IsEnum && !itemType.IsPrimitive))
+                                        Type itemType = item == null ? field.FieldType.GetElementType() : item.GetType();
+                                        if ((itemType.IsClass || (itemType.IsValueType && !itemType.IsEnum && !itemType.IsPrimitive))
+                                            && itemType != typeof(string) && itemType != typeof(decimal) && itemType != typeof(DateTime))
                                         {
                                             Type datalogType = GetType();
 
@@ -259,7 +263,7 @@ namespace Calibration_Lib
                             {
                                 m_outputFile.Write(",");
                             }
-                            m_outputFile.Write(data);
+                            m_outputFile.Write(field.GetValue(data));
 
                             if ((field == lastField) && newLine)
                             {
@@ -270,7 +274,8 @@ namespace Calibration_Lib
                             }
 
                         }
-                        else if (field.FieldType.IsClass || (field.FieldType.IsValueType && !field.FieldType.IsEnum && !field.FieldType.IsPrimitive))
+                        else if ((field.FieldType.IsClass || (field.FieldType.IsValueType && !field.FieldType.IsEnum && !field.FieldType.IsPrimitive))
+                            && field.FieldType != typeof(decimal) && field.FieldType != typeof(DateTime))
                         {
                             Type datalogType = GetType();
 

@@ -157,6 +157,7 @@ namespace Calibration_Lib
             m_DebugStreamWriter1.Flush();
             Sensor[] sensCollection = null;
 
+            SensorManager.SensorEnter -= new SensorEnterEventHandler(SensorEnterEventHandler);
             SensorManager.SensorEnter += new SensorEnterEventHandler(SensorEnterEventHandler);
 
             try
@@ -190,6 +191,7 @@ namespace Calibration_Lib
 
             Sensor[] sensCollection = null;
 
+            SensorManager.SensorEnter -= new SensorEnterEventHandler(SensorEnterEventHandler);
             SensorManager.SensorEnter += new SensorEnterEventHandler(SensorEnterEventHandler);
 
             try

@@ -165,6 +165,18 @@ namespace Calibration_Lib
                         if (ReadDataItem(sectionStr, writeItem.Name, ref userData))
                             writeItem.SetValue(data, userData);
                     }
+                    else if (objFieldType.Equals(typeof(int)))
+                    {
+                        Int32 userData = 0;
+                        if (ReadDataItem(sectionStr, writeItem.Name, ref userData))
+                            writeItem.SetValue(data, userData);
+                    }
+                    else if (objFieldType.Equals(typeof(UInt32)))
+                    {
+                        UInt32 userData = 0;
+                        if (ReadDataItem(sectionStr, writeItem.Name, ref userData))
+                            writeItem.SetValue(data, userData);
+                    }
                     else if (objFieldType.Equals(typeof(long)))
                     {
                         Int64 userData = 0;
@@ -252,7 +264,8 @@ namespace Calibration_Lib
                 {
                     outStr += data[k].ToString() + " ";
                 }
-                outStr += data[length - 1].ToString();
+                if (length > 0)
+                    outStr += data[length - 1].ToString();
                 IniWriteValue(sectionStr, itemStr, outStr);
             }
             catch (Exception ex)

@@ -115,6 +115,7 @@ namespace Calibration_Lib
                 if (!m_mainRangeThread.IsAlive)
                 {
                     m_mainRangeThread = new Thread(new ThreadStart(RangeThread));
+                    m_mainRangeThread.Priority = ThreadPriority.Highest;
                     m_mainRangeThread.SetApartmentState(ApartmentState.STA);
                     m_mainRangeThread.Start();
                 }

@@ -82,6 +82,7 @@ namespace CalibrationTool
         private void refreshDisplay()
         {
             OnPropertyChanged("FwVersion");
+            OnPropertyChanged("AppVersion");
             OnPropertyChanged("LogEnable");
         }
     }

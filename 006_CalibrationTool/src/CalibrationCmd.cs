@@ -892,15 +892,15 @@ namespace CalibrationTool
             int iPass = 0;
             while (true)
             {
-                ConsoleKeyInfo keyInfo = System.Console.ReadKey(true);
                 string value = System.Console.ReadLine();
                 string cmdline = "";
-                if (value == "quit" || value == "Quit" || value == "Q")
+                if (value == null || value == "quit" || value == "Quit" || value == "Q")
                     break;
                 else if (value == "calibrate_all")
                 {
                     cmdline = "calibrate_all";
                     value = "get_caldata_refspad_nvm";
+                    CmdCalibrateAll(cmdline);
                 }
                 else if (value == "help")
                 {
@@ -948,7 +948,7 @@ namespace CalibrationTool
 
                         m_Distance1 = m_dataset.DistanceL5;
                         m_SignalRate1 = m_dataset.SignalRateL5;
-                        m_funcstatus = true;
+                        m_funcstatus1 = true;
                         m_CalResult1 = "PASS";
 
                     }
@@ -956,7 +956,7 @@ namespace CalibrationTool
                     {
                         m_bCalPass = false;
                         m_CalResult1 = "FAIL";
-                        m_funcstatus = false;
+                        m_funcstatus1 = false;
                         m_dataset.CloseOutputFile(false);
                         m_dataset.CloseDataLog();
                     }
@@ -988,7 +988,7 @@ namespace CalibrationTool
                     {
                         m_bCalPass = true;
                         m_CalResult2 = "PASS";
-                        m_funcstatus = true;
+                        m_funcstatus2 = true;
 
 
                     }
@@ -998,7 +998,7 @@ namespace CalibrationTool
                         m_CalResult2 = "FAIL";
                         m_dataset.CloseOutputFile(false);
                         m_dataset.CloseDataLog();
-                        m_funcstatus = false;
+                        m_funcstatus2 = false;
                     }
                     SetCalStatus(CalState.CalOffsetDone);
                     MessageShow(iPass);
@@ -1028,7 +1028,7 @@ namespace CalibrationTool
                         m_SignalRate2 = m_dataset.SignalRateL5;
 
                         m_CalResult3 = "PASS";
-                        m_funcstatus = true;
+                        m_funcstatus3 = true;
 
 
                     }
@@ -1037,7 +1037,7 @@ namespace CalibrationTool
                         m_bCalPass = false;
 
                         m_CalResult3 = "FAIL";
-                        m_funcstatus = false;
+                        m_funcstatus3 = false;
                         m_dataset.CloseOutputFile(false);
                         m_dataset.CloseDataLog();
                     }
@@ -1069,7 +1069,7 @@ namespace CalibrationTool
 
                         m_Distance3 = m_dataset.DistanceL5;
                         m_SignalRate3 = m_dataset.SignalRateL5;
-                        m_funcstatus = true;
+                        m_funcstatus4 = true;
                         m_CalResult4 = "PASS";
 
                     }
@@ -1077,7 +1077,7 @@ namespace CalibrationTool
                     {
                         m_bCalPass = false;
                         m_CalResult4 = "FAIL";
-                        m_funcstatus = false;
+                        m_funcstatus4 = false;
                         m_dataset.CloseOutputFile(false);
                         m_dataset.CloseDataLog();
                     }
@@ -1110,7 +1110,7 @@ namespace CalibrationTool
                         m_SignalRate4 = m_dataset.SignalRateL5;
 
                         m_CalResult5 = "PASS";
-                        m_funcstatus = true;
+                        m_funcstatus5 = true;
 
 
                     }
@@ -1119,7 +1119,7 @@ namespace CalibrationTool
                         m_bCalPass = false;
 
                         m_CalResult5 = "FAIL";
-                        m_funcstatus = false;
+                        m_funcstatus5 = false;
                         m_dataset.CloseOutputFile(false);
                         m_dataset.CloseDataLog();
                     }
@@ -1152,7 +1152,7 @@ namespace CalibrationTool
 
                         m_Distance5 = m_dataset.DistanceL5;
                         m_SignalRate5 = m_dataset.SignalRateL5;
-                        m_funcstatus = true;
+                        m_funcstatus6 = true;
                         m_CalResult6 = "PASS";
                         m_CalResult6 = "PASS";
                     }
@@ -1163,7 +1163,7 @@ namespace CalibrationTool
 
 
                         m_CalResult6 = "FAIL";
-                        m_funcstatus = false;
+                        m_funcstatus6 = false;
                         m_dataset.CloseOutputFile(false);
                         m_dataset.CloseDataLog();
                     }

@@ -1371,6 +1371,7 @@ namespace CalibrationTool
             m_Distance4 = 0;
             m_SignalRate4 = 0;
 
+            SetCalStatus(CalState.CalOffsetSel);
             ret = m_dataset.RunCommand(DataSetting.CMD_TYPE.CMD_OFFSET16_CAL);
                             
             if (ret == 0)

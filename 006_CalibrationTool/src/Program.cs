@@ -112,10 +112,12 @@ namespace CalibrationTool
                 for (var index = 0; index < processesByName.Length; index++)
                 {
                     processIndexdName = index == 0 ? processName : processName + "#" + index;
-                    var processId = new PerformanceCounter("Process", "ID Process", processIndexdName);
-                    if ((int)processId.NextValue() == pid)
+                    using (var processId = new PerformanceCounter("Process", "ID Process", processIndexdName))
                     {
-                        return processIndexdName;
+                        if ((int)processId.NextValue() == pid)
+                        {
+                            return processIndexdName;
+                        }
                     }
                 }
 
@@ -124,8 +126,8 @@ namespace CalibrationTool
 
             private static Process FindPidFromIndexedProcessName(string indexedProcessName)
             {
-                var parentId = new PerformanceCounter("Process", "Creating Process ID", indexedProcessName);
-                return Process.GetProcessById((int)parentId.NextValue());
+                using (var parentId = new PerformanceCounter("Process", "Creating Process ID", indexedProcessName))
+                    return Process.GetProcessById((int)parentId.NextValue());
             }
 
             public static Process Parent(Process process)

@@ -64,6 +64,27 @@ namespace CalibrationTool.Tests
         }
 
         [Fact]
+        public void Interactive_TypedStepsRun_AnEarlierFailureKeepsTheResult_AndCalibrateAllRunsEveryStep()
+        {
+            _ish.Start();
+            _ish.Configure("status.10=-1\n");
+
+            var failed = _ish.Run(Cmd.Version, typed: "calibrate_xtalk64\ncalibrate_offset16\nquit\ncalibrate_refspad\n");
+
+            Assert.Contains("FAIL   calibrate_xtalk64", failed);
+            Assert.Contains("calibrate_offset16 PASS", failed);
+            Assert.DoesNotContain("calibrate_refspad", failed);
+            Assert.Equal("FAIL", _ish.Data("result.txt").Trim());
+
+            _ish.Configure("");
+            var all = _ish.Run(Cmd.Version, typed: "calibrate_all\n");
+
+            foreach (var step in new[] { "get_caldata_refspad_nvm", "calibrate_refspad", "calibrate_xtalk64", "calibrate_offset64" })
+                Assert.Contains(step + " PASS", all);
+            Assert.Equal("PASS", _ish.Data("result.txt").Trim());
+        }
+
+        [Fact]
         public void WriteToIss_SavesTheXtalkToTheHub_AndKeepsWhatWasSavedBefore()
         {
             var setting = _ish.Start();

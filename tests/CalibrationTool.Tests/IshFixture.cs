@@ -35,19 +35,31 @@ namespace CalibrationTool.Tests
 
         public void Configure(string sensorConf) => File.WriteAllText(Path.Combine(Hub, "sensor.conf"), sensorConf);
 
-        /// <summary>Runs one console command as Program.Main does; returns what it printed.</summary>
-        public string Run(CalibrationCmd.CalCmd mode, bool writeToIss = false)
+        /// <summary>
+        /// Runs one console command as Program.Main does, or with typed lines the interactive
+        /// loop; returns what it printed.
+        /// </summary>
+        public string Run(CalibrationCmd.CalCmd mode, bool writeToIss = false, string typed = null)
         {
             var output = new StringWriter();
             var saved = Console.Out;
+            var savedIn = Console.In;
             Console.SetOut(output);
             try
             {
-                new CalibrationCmd(mode, writeToIss).ProcessCmd();
+                var cmd = new CalibrationCmd(mode, writeToIss);
+                if (typed == null)
+                    cmd.ProcessCmd();
+                else
+                {
+                    Console.SetIn(new StringReader(typed));
+                    cmd.Process();
+                }
             }
             finally
             {
                 Console.SetOut(saved);
+                Console.SetIn(savedIn);
             }
             return output.ToString();
         }

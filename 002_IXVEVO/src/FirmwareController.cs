@@ -624,7 +624,7 @@ namespace IXVEVO
             Global.Log.TraceIn();
             string wmiQuery = string.Format(
                 @"SELECT * FROM Win32_USBHub where PnPDeviceId LIKE '%VID_{0}%' AND PnpDeviceId LIKE '%PID_{1}%' ", EscapeWql(vid), EscapeWql(pid));
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2", wmiQuery);
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2", wmiQuery);
             
             for (int i = 0; i < timeoutSeconds + 1; i++) //no timeout results in 1 iteration
             {
@@ -633,7 +633,7 @@ namespace IXVEVO
                     System.Threading.Thread.Sleep(1000);
                 }
 
-                ManagementObjectCollection collection = searcher.Get();
+                using ManagementObjectCollection collection = searcher.Get();
                 if (collection != null && collection.Count > 0)
                 {
                     Global.Log.TraceOut();

@@ -297,7 +297,12 @@ namespace IXVEVO
                     did.vid = int.Parse(dllPath.DeviceVID, System.Globalization.NumberStyles.HexNumber);
                     did.pid = int.Parse(dllPath.DevicePID, System.Globalization.NumberStyles.HexNumber);
                     did.uid = dllPath.DeviceUID;
-                    DeviceSetDeviceID(ref did);
+                    if (DeviceSetDeviceID(ref did) != 0)
+                    {
+                        Global.Log.Error("ZALRARIO_SetDeviceID call failed for {0}", dllPath);
+                        Global.Log.TraceOut("False");
+                        return false;
+                    }
                     // Copies the string ids into the uid, vid and pid fields. SetChassisType and
                     // GetChassisType parse and resend them later, and they are assigned only when
                     // ZALRARIO_SetDeviceID was bound.
@@ -327,7 +332,8 @@ namespace IXVEVO
                 ZALRARIO_SERIAL_NUMBER psn = new ZALRARIO_SERIAL_NUMBER();
                 psn.size = (UIntPtr)Marshal.SizeOf(typeof(ZALRARIO_SERIAL_NUMBER));
                 int result = DeviceGetSerialNumber(ref psn);
-                dllPath.DeviceSerialNumber = psntostring(psn);
+                if (result == 0)
+                    dllPath.DeviceSerialNumber = psntostring(psn);
             }
 
             //Get GetMACAddress function pointers
@@ -623,17 +629,21 @@ namespace IXVEVO
         {
             Global.Log.TraceIn();
 
-            // Resends the vid, pid and uid that Load stored, through ZALRARIO_SetDeviceID, before the
-            // chassis call. These strings are parsed from hex again on every call.
-            ZALRARIO_DEVICEID did = new ZALRARIO_DEVICEID();
-            did.size = (UIntPtr)Marshal.SizeOf(typeof(ZALRARIO_DEVICEID));
-            did.vid = int.Parse(vid, System.Globalization.NumberStyles.HexNumber);
-            did.pid = int.Parse(pid, System.Globalization.NumberStyles.HexNumber);
-            did.uid = uid;
-            DeviceSetDeviceID(ref did);
+            // Resends the vid, pid and uid that Load stored, through ZALRARIO_SetDeviceID where the
+            // library has it, before the chassis call. These strings are parsed from hex again on
+            // every call.
+            if (DeviceSetDeviceID != null)
+            {
+                ZALRARIO_DEVICEID did = new ZALRARIO_DEVICEID();
+                did.size = (UIntPtr)Marshal.SizeOf(typeof(ZALRARIO_DEVICEID));
+                did.vid = int.Parse(vid, System.Globalization.NumberStyles.HexNumber);
+                did.pid = int.Parse(pid, System.Globalization.NumberStyles.HexNumber);
+                did.uid = uid;
+                DeviceSetDeviceID(ref did);
+            }
 
             // A missing ZALRARIO_SetChassisType export counts as success, as in SetPowerSensitivity.
-            // The device-id call above still runs first.
+            // The device-id call above, where the library has it, still runs first.
             if (DeviceSetChassisType == null)
             {
                 Global.Log.TraceOut("True");
@@ -662,12 +672,15 @@ namespace IXVEVO
         {
             Global.Log.TraceIn();
 
-            ZALRARIO_DEVICEID did = new ZALRARIO_DEVICEID();
-            did.size = (UIntPtr)Marshal.SizeOf(typeof(ZALRARIO_DEVICEID));
-            did.vid = int.Parse(vid, System.Globalization.NumberStyles.HexNumber);
-            did.pid = int.Parse(pid, System.Globalization.NumberStyles.HexNumber);
-            did.uid = uid;
-            DeviceSetDeviceID(ref did);
+            if (DeviceSetDeviceID != null)
+            {
+                ZALRARIO_DEVICEID did = new ZALRARIO_DEVICEID();
+                did.size = (UIntPtr)Marshal.SizeOf(typeof(ZALRARIO_DEVICEID));
+                did.vid = int.Parse(vid, System.Globalization.NumberStyles.HexNumber);
+                did.pid = int.Parse(pid, System.Globalization.NumberStyles.HexNumber);
+                did.uid = uid;
+                DeviceSetDeviceID(ref did);
+            }
 
             // Returns true without changing chassistype when the getter export is missing, so the
             // caller's value is left as it was passed in.

@@ -96,6 +96,7 @@ namespace IXVEVO
                 return false;
             }
 
+            int loaded = this.FirmwareCollection.Count;
             try
             {
                 foreach (Type cls in dllInterface.GetTypes())
@@ -149,6 +150,12 @@ namespace IXVEVO
             {
                 Global.Log.Error("Exception caught");
                 Global.LogException(e);
+                Global.Log.TraceOut();
+                return false;
+            }
+            if (this.FirmwareCollection.Count == loaded)
+            {
+                Global.Log.Error("No firmware class found in {0}", dll.Path);
                 Global.Log.TraceOut();
                 return false;
             }

@@ -3,7 +3,8 @@
  * DeviceC calls. The device is "<library>.state" beside the library (key=value lines): serial=
  * (10 characters), mac=(12 hex digits), capacity= (the "success" field of the update capacity,
  * default 1), and what the library is told: package=, chassis=, sensitivity=, deviceid=, resets=.
- * GetPackageVersion answers NOT_FOUND (10) while no package version has been set.
+ * GetPackageVersion answers NOT_FOUND (10) while no package version has been set. Built a second
+ * time with NO_SET_DEVICE_ID, as a library that lacks the optional ZALRARIO_SetDeviceID.
  */
 #include <stdint.h>
 #include "../common/kvfile.h"
@@ -60,12 +61,14 @@ int ZALRARIO_CheckUpdateCapacity(ZALRARIO_UPDATE_CAPACITY *uc)
     return uc->success ? 0 : 1;
 }
 
+#ifndef NO_SET_DEVICE_ID
 int ZALRARIO_SetDeviceID(ZALRARIO_DEVICEID *id)
 {
     char text[128];
     snprintf(text, sizeof text, "%04X:%04X:%.64s", id->vid, id->pid, id->uid);
     return kv_set("state", "deviceid", text) ? 0 : 1;
 }
+#endif
 
 int ZALRARIO_GetSerialNumber(ZALRARIO_SERIAL_NUMBER *sn)
 {

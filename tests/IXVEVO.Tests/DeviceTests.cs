@@ -16,9 +16,9 @@ namespace IXVEVO.Tests
             return loader.Device;
         }
 
-        private DeviceDll NewDll(string state = "serial=CN12345678\nmac=1a2b3c4d5e6f\n")
+        private DeviceDll NewDll(string state = "serial=CN12345678\nmac=1a2b3c4d5e6f\n", string library = "libzalrario_device.so")
         {
-            var path = _package.Add("libzalrario_device.so", "device.dll");
+            var path = _package.Add(library, "device.dll");
             _package.Write("device.dll.state", state);
             return new DeviceDll(path, "03F0", "1A2B", @"USB\VID_03F0&PID_1A2B\5&1");
         }
@@ -66,6 +66,17 @@ namespace IXVEVO.Tests
             var state = _package.Read("device.dll.state");
             Assert.Contains("resets=1", state);
             Assert.Contains("sensitivity=5", state);
+        }
+
+        [Fact]
+        public void Device_WithoutTheOptionalSetDeviceID_StillSetsAndGetsTheChassis()
+        {
+            var device = Load(NewDll("", "libzalrario_device_noid.so"));
+            int chassis = 0;
+
+            Assert.True(device.SetChassisType(4));
+            Assert.True(device.GetChassisType(ref chassis));
+            Assert.Equal(4, chassis);
         }
 
         [Fact]

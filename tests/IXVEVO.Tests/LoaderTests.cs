@@ -44,7 +44,7 @@ namespace IXVEVO.Tests
         }
 
         [Fact]
-        public void LoadFirmwareCollection_KeepsStage_WithoutAVersion1Plugin_AndSkipsAnotherClassName()
+        public void LoadFirmwareCollection_KeepsStage_WithoutAVersion1Plugin_AndFailsOnAClassNameItLacks()
         {
             _package.Add("FirmwarePlugin.dll", "FirmwarePlugin.dll");
 
@@ -52,7 +52,7 @@ namespace IXVEVO.Tests
             Assert.IsType<FirmwareCSharp22>(firmware);
             Assert.True(loader.haveStage);
 
-            Assert.True(loader.LoadFirmwareCollection(new List<FirmwareDll> { Plugin("NoSuchClass") }));
+            Assert.False(loader.LoadFirmwareCollection(new List<FirmwareDll> { Plugin("NoSuchClass") }));
             Assert.Empty(loader.FirmwareCollection);
         }
 

@@ -170,7 +170,7 @@ namespace NORSAVEX
             {
                 // Any failure, including one from RunApp, is recorded as UNKNOWN with the
                 // exception message before shutdown.
-                LoggerHost.Current.Logger.Error("An error occurred during application startup.", ex);
+                LoggerHost.Current.Logger?.Error("An error occurred during application startup.", ex);
                 ToolErrorTracker.Current.AddError(UpdateCapacityExitCode.UNKNOWN, ex.Message);
                 ShutdownApp();
             }

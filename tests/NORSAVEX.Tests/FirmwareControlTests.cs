@@ -29,6 +29,13 @@ namespace NORSAVEX.Tests
             return control;
         }
 
+        [Fact]
+        public void LibraryManager_LeavesAnAssemblyNotInTheProgramFolder_ToTheRuntime()
+        {
+            Assert.NotNull(NORSAVEX.Utility.LibraryManager.Current);
+            Assert.Throws<System.IO.FileNotFoundException>(() => System.Reflection.Assembly.Load("NoSuchLibrary"));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

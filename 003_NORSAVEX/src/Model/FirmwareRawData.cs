@@ -148,6 +148,7 @@ namespace NORSAVEX.Model
             if (ScheduleUpdateTime != null && ScheduleUpdateTime > 1440)
             {
                 LoggerHost.Current.Logger.Warn("The maximum scheduled update time is 1440 minutes.");
+                errorMessage = LanguageProvider.Current["Error_Configuration"];
             }
 
             if (ScheduleUpdateTime != null && ScheduleUpdateTime < 0)
@@ -156,7 +157,7 @@ namespace NORSAVEX.Model
                 errorMessage = LanguageProvider.Current["Error_Configuration"];
             }
 
-            if (!DeviceInfo.CheckValid(out string deviceError))
+            if (DeviceInfo == null || !DeviceInfo.CheckValid(out string deviceError))
             {
                 errorMessage = LanguageProvider.Current["Error_Configuration"];
             }

@@ -45,8 +45,8 @@ namespace NORSAVEX.Utility
             var file = _referenceFiles.FirstOrDefault(x => Path.GetFileName(x) == name);
             if (file != null)
                 return Assembly.LoadFrom(file);
-            // 3. 实在找不到 → 抛出异常
-            throw new Exception($"'{name}' Not found");
+            // 3. 实在找不到 → 返回 null，由运行时继续查找或报告
+            return null;
         }
 
         [SecurityCritical]
@@ -67,6 +67,12 @@ namespace NORSAVEX.Utility
                       if( _unmanagedLibDic.TryAdd(path, library))
                         {
                             libEntity = library;
+                            res = true;
+                        }
+                        else
+                        {
+                            library.Dispose();
+                            libEntity = _unmanagedLibDic[path];
                             res = true;
                         }
                     }

@@ -137,7 +137,9 @@ namespace NORSAVEX.ViewModel
           this._turnOnEnable = true;
           await this._rawData.TurnOnDelay.DelayAsync();
         }
-        this.PrepareInitialization();
+        GLResult<bool> prepared = this.PrepareInitialization();
+        if (!prepared.IsSuccess)
+          throw prepared.Exception;
         glResult = await new Func<int, Task<GLResult<bool>>>(this._control.InitializeAsync).RetryOnFaultAsync<int, bool>(this._rawData.InitialTimeout, this.RetryCount, this.RetryDelayTime, this.DllName, nameof (InitializeAsync));
         if (!glResult.IsSuccess)
           throw glResult.Exception;
@@ -296,7 +298,7 @@ namespace NORSAVEX.ViewModel
       }
       this.SetTaskError(FirmwareAction.Install, !glResult.IsSuccess);
       this.TaskStatus = glResult.IsSuccess ? TaskStatus.Normal : TaskStatus.Error;
-      if (!glResult.IsSuccess || this.InstalledFWVersion.Version == this.FWVersion.Version)
+      if (!glResult.IsSuccess || this.FWVersion == null || this.InstalledFWVersion?.Version == this.FWVersion.Version)
         return glResult.IsSuccess;
       ToolErrorTracker.Current.AddError(UpdateCapacityExitCode.ERROR_FAILED, this._rawData.DisplayName);
       this.Status = string.Format(LanguageProvider.Current["Error_UnexpectedVersion"], (object) this.FWVersion.Version);

@@ -528,7 +528,7 @@ namespace NORSAVEX.ViewModel
                     LoggerHost.Current.Logger.Error("<LimitedUpdatedTbl> xml element is not exist.");
                     throw new Exception(LanguageProvider.Current["Error_Configuration"]);
                 }
-                if (config.LimitedUpdate?.IsValid == false)
+                if (config.LimitedUpdate?.IsValid != true)
                 {
                     LoggerHost.Current.Logger.Error("<LimitedUpdate> xml element is invalid.");
                     throw new Exception(LanguageProvider.Current["Error_Configuration"]);

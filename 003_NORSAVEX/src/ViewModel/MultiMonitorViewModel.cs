@@ -628,7 +628,7 @@ namespace NORSAVEX.ViewModel
                     var lastError = _hubDevice.GetLastError();
                     monitor.SetResult(true, null, lastError.Message);
 
-                    throw new Exception();
+                    return monitor;
                 }
 
                 if (!_isReadedTitle)

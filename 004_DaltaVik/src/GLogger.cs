@@ -224,7 +224,7 @@ namespace DaltaVik
             catch (Exception logex)
             {
                 $"Level:Error Fail to Error log, ex:{logex.Message}".TraceMessage();
-                $"Level:Error, {message}, ex:{ex.Message}[{callerFuncName}][{sourcePath}:{srcLineNum}]".TraceMessage();
+                $"Level:Error, {message}, ex:{ex?.Message}[{callerFuncName}][{sourcePath}:{srcLineNum}]".TraceMessage();
             }
         }
 

@@ -96,7 +96,7 @@ namespace DaltaVik
 
         public void Debug(object message, Exception exception)
         {
-            $"Level: Debug, {message}. exception:{exception.Message}".TraceMessage();
+            $"Level: Debug, {message}. exception:{exception?.Message}".TraceMessage();
         }
 
         public void DebugFormat(string format, params object[] args)
@@ -131,7 +131,7 @@ namespace DaltaVik
 
         public void Error(object message, Exception exception)
         {
-            $"Level: Error, {message}. exception:{exception.Message}".TraceMessage();
+            $"Level: Error, {message}. exception:{exception?.Message}".TraceMessage();
         }
 
         public void ErrorFormat(string format, params object[] args)
@@ -165,7 +165,7 @@ namespace DaltaVik
 
         public void Fatal(object message, Exception exception)
         {
-            $"Level: Fatal, {message}. exception:{exception.Message}".TraceMessage();
+            $"Level: Fatal, {message}. exception:{exception?.Message}".TraceMessage();
         }
 
         public void FatalFormat(string format, params object[] args)
@@ -200,7 +200,7 @@ namespace DaltaVik
 
         public void Info(object message, Exception exception)
         {
-            $"Level: Info, {message}. exception:{exception.Message}".TraceMessage();
+            $"Level: Info, {message}. exception:{exception?.Message}".TraceMessage();
         }
 
         public void InfoFormat(string format, params object[] args)
@@ -235,7 +235,7 @@ namespace DaltaVik
 
         public void Warn(object message, Exception exception)
         {
-            $"Level: Warn, {message}. exception:{exception.Message}".TraceMessage();
+            $"Level: Warn, {message}. exception:{exception?.Message}".TraceMessage();
         }
 
         public void WarnFormat(string format, params object[] args)

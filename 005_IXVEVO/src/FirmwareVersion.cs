@@ -135,7 +135,7 @@ namespace IXVEVO
 
         public FirmwareVersion(String version)
         {
-            FirmwareVersion parsed = Parse(version);
+            FirmwareVersion parsed = Parse(version) ?? throw new FormatException("Invalid version: " + version);
             _Major = parsed.Major;
             _Minor = parsed.Minor;
             _Build = parsed.Build;

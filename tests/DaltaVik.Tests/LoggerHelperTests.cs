@@ -92,6 +92,14 @@ namespace DaltaVik.Tests
         }
 
         [Fact]
+        public void DefaultLoggerWithoutAppenders_FallsBackToTrace_AndTakesAnErrorWithoutException()
+        {
+            var logger = LoggerHelper.GetDefaulLogger("TestProduct", null);
+
+            Assert.Null(Record.Exception(() => logger.Error("no exception given", (Exception)null)));
+        }
+
+        [Fact]
         public void ConsoleLogger_WritesToTheConsole()
         {
             var output = new StringWriter();

@@ -169,7 +169,7 @@ namespace IXVEVO
             }
 
             FirmwareVersion v = obj as FirmwareVersion;
-            if (v == (FirmwareVersion)null)
+            if (v == null)
             {
                 throw new ArgumentException("obj");
             }
@@ -214,7 +214,7 @@ namespace IXVEVO
 
         public int CompareTo(FirmwareVersion other)
         {
-            if (other == (FirmwareVersion)null)
+            if (other == null)
             {
                 return 1;
             }
@@ -260,7 +260,7 @@ namespace IXVEVO
         public override bool Equals(Object obj)
         {
             FirmwareVersion v = obj as FirmwareVersion;
-            if (v == (FirmwareVersion)null)
+            if (v == null)
             {
                 return false;
             }
@@ -277,7 +277,7 @@ namespace IXVEVO
 
         public bool Equals(FirmwareVersion obj)
         {
-            if (obj == (FirmwareVersion)null)
+            if (obj == null)
             {
                 return false;
             }

@@ -2,7 +2,6 @@ using AdvLogger;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using FirmwareVersion = IXVEVO.FirmwareVersion;
 
 namespace IXVEVO
 {
@@ -75,14 +74,14 @@ namespace IXVEVO
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate void ZALRARIO_Stage(ref ZALRARIO_FIRMWARE_INFO_2 fi);
         #endregion
-        private FirmwareC.ZALRARIO_InterfaceVersion InterfaceVersion;
+        private ZALRARIO_InterfaceVersion InterfaceVersion;
 
-        private FirmwareC.ZALRARIO_Initialize InitializeDll;
-        private FirmwareC.ZALRARIO_Finalize FinalizeDll;
-        private FirmwareC.ZALRARIO_GetPackagedFirmwareInfo GetPackagedFirmwareInfo;
-        private FirmwareC.ZALRARIO_GetInstalledFirmwareInfo GetInstalledFirmwareInfo;
-        private FirmwareC.ZALRARIO_Install InstallDll;
-        private FirmwareC.ZALRARIO_Stage StageDll;
+        private ZALRARIO_Initialize InitializeDll;
+        private ZALRARIO_Finalize FinalizeDll;
+        private ZALRARIO_GetPackagedFirmwareInfo GetPackagedFirmwareInfo;
+        private ZALRARIO_GetInstalledFirmwareInfo GetInstalledFirmwareInfo;
+        private ZALRARIO_Install InstallDll;
+        private ZALRARIO_Stage StageDll;
 
         private IntPtr InitHandle;
 
@@ -187,7 +186,7 @@ namespace IXVEVO
                 Global.Log.TraceOut("False");
                 return false;
             }
-            this.InterfaceVersion = (FirmwareC.ZALRARIO_InterfaceVersion)Marshal.GetDelegateForFunctionPointer(pfnInterfaceVersion, typeof(FirmwareC.ZALRARIO_InterfaceVersion));
+            this.InterfaceVersion = (ZALRARIO_InterfaceVersion)Marshal.GetDelegateForFunctionPointer(pfnInterfaceVersion, typeof(ZALRARIO_InterfaceVersion));
             if (this.InterfaceVersion == null)
             {
                 Global.Log.Error("Failed to get ZALRARIO_InterfaceVersion function pointer for {0}", dllPath);
@@ -204,7 +203,7 @@ namespace IXVEVO
                 Global.Log.TraceOut("False");
                 return false;
             }
-            this.InitializeDll = (FirmwareC.ZALRARIO_Initialize)Marshal.GetDelegateForFunctionPointer(pfnInitialize, typeof(FirmwareC.ZALRARIO_Initialize));
+            this.InitializeDll = (ZALRARIO_Initialize)Marshal.GetDelegateForFunctionPointer(pfnInitialize, typeof(ZALRARIO_Initialize));
             if (this.InitializeDll == null)
             {
                 Global.Log.Error("Failed to get ZALRARIO_Initialize function pointer for {0}", dllPath);
@@ -221,7 +220,7 @@ namespace IXVEVO
                 Global.Log.TraceOut("False");
                 return false;
             }
-            this.FinalizeDll = (FirmwareC.ZALRARIO_Finalize)Marshal.GetDelegateForFunctionPointer(pfnFinalize, typeof(FirmwareC.ZALRARIO_Finalize));
+            this.FinalizeDll = (ZALRARIO_Finalize)Marshal.GetDelegateForFunctionPointer(pfnFinalize, typeof(ZALRARIO_Finalize));
             if (this.FinalizeDll == null)
             {
                 Global.Log.Error("Failed to get ZALRARIO_Finalize function pointer for {0}", dllPath);
@@ -238,7 +237,7 @@ namespace IXVEVO
                 Global.Log.TraceOut("False");
                 return false;
             }
-            this.GetPackagedFirmwareInfo = (FirmwareC.ZALRARIO_GetPackagedFirmwareInfo)Marshal.GetDelegateForFunctionPointer(pfnGetPackaged, typeof(FirmwareC.ZALRARIO_GetPackagedFirmwareInfo));
+            this.GetPackagedFirmwareInfo = (ZALRARIO_GetPackagedFirmwareInfo)Marshal.GetDelegateForFunctionPointer(pfnGetPackaged, typeof(ZALRARIO_GetPackagedFirmwareInfo));
             if (this.GetPackagedFirmwareInfo == null)
             {
                 Global.Log.Error("Failed to get ZALRARIO_GetPackagedFirmwareInfo function pointer for {0}", dllPath);
@@ -255,7 +254,7 @@ namespace IXVEVO
                 Global.Log.TraceOut("False");
                 return false;
             }
-            this.GetInstalledFirmwareInfo = (FirmwareC.ZALRARIO_GetInstalledFirmwareInfo)Marshal.GetDelegateForFunctionPointer(pfnGetInstalled, typeof(FirmwareC.ZALRARIO_GetInstalledFirmwareInfo));
+            this.GetInstalledFirmwareInfo = (ZALRARIO_GetInstalledFirmwareInfo)Marshal.GetDelegateForFunctionPointer(pfnGetInstalled, typeof(ZALRARIO_GetInstalledFirmwareInfo));
             if (this.GetInstalledFirmwareInfo == null)
             {
                 Global.Log.Error("Failed to get ZALRARIO_GetInstalledFirmwareInfo function pointer for {0}", dllPath);
@@ -272,7 +271,7 @@ namespace IXVEVO
                 Global.Log.TraceOut("False");
                 return false;
             }
-            this.InstallDll = (FirmwareC.ZALRARIO_Install)Marshal.GetDelegateForFunctionPointer(pfnInstall, typeof(FirmwareC.ZALRARIO_Install));
+            this.InstallDll = (ZALRARIO_Install)Marshal.GetDelegateForFunctionPointer(pfnInstall, typeof(ZALRARIO_Install));
             if (this.InstallDll == null)
             {
                 Global.Log.Error("Failed to get ZALRARIO_Install function pointer for {0}", dllPath);
@@ -291,7 +290,7 @@ namespace IXVEVO
             }
             else
             {
-                this.StageDll = (FirmwareC.ZALRARIO_Stage)Marshal.GetDelegateForFunctionPointer(pfnStage, typeof(FirmwareC.ZALRARIO_Stage));
+                this.StageDll = (ZALRARIO_Stage)Marshal.GetDelegateForFunctionPointer(pfnStage, typeof(ZALRARIO_Stage));
                 if (StageDll == null)
                 {
                     Global.Log.Warning("Failed to get ZALRARIO_Stage function pointer for {0}", dllPath);
@@ -337,7 +336,7 @@ namespace IXVEVO
             }
 
             Task t = Task.Run(() => GetInstalledFirmwareInfo(ref installedFi));
-            if(!t.Wait(TimeSpan.FromMinutes(5)))
+            if(!t.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALLEDFIRMWAREINFO)))
             {
                 installedFi.result = ZALRARIO_RESULT.TIMEOUT;
             }
@@ -371,7 +370,7 @@ namespace IXVEVO
             }
 
             Task t = Task.Run(() => GetPackagedFirmwareInfo(ref packagedFi));
-            if (!t.Wait(TimeSpan.FromMinutes(2)))
+            if (!t.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_PACKAGEDFIRMWAREINFO)))
             {
                 packagedFi.result = ZALRARIO_RESULT.TIMEOUT;
             }
@@ -408,7 +407,7 @@ namespace IXVEVO
             installedFi.bForce = bForce ? 1 : 0;
 
             Task t = Task.Run(() => InstallDll(ref installedFi));
-            if (!t.Wait(TimeSpan.FromMinutes(10)))
+            if (!t.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALL)))
             {
                 installedFi.result = ZALRARIO_RESULT.TIMEOUT;
             }
@@ -429,7 +428,7 @@ namespace IXVEVO
 
             stagedFi.bForce = bForce ? 1 : 0;
             Task t = Task.Run(() => StageDll(ref stagedFi));
-            if (!t.Wait(TimeSpan.FromMinutes(10)))
+            if (!t.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALL)))
             {
                 stagedFi.result = ZALRARIO_RESULT.TIMEOUT;
             }
@@ -464,7 +463,7 @@ namespace IXVEVO
             }
 
             Task t = Task.Run(() => GetInstalledFirmwareInfo(ref installedFi));
-            if (!t.Wait(TimeSpan.FromMinutes(5)))
+            if (!t.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALLEDFIRMWAREINFO)))
             {
                 installedFi.result = ZALRARIO_RESULT.TIMEOUT;
             }
@@ -501,7 +500,7 @@ namespace IXVEVO
             installedFi.bForce = option.force ? 1 : 0;
 
             Task t = Task.Run(() => InstallDll(ref installedFi));
-            if (!t.Wait(TimeSpan.FromMinutes(10)))
+            if (!t.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALL)))
             {
                 installedFi.result = ZALRARIO_RESULT.TIMEOUT;
             }
@@ -536,7 +535,7 @@ namespace IXVEVO
             }
 
             Task t = Task.Run(() => GetPackagedFirmwareInfo(ref packagedFi));
-            if (!t.Wait(TimeSpan.FromMinutes(2)))
+            if (!t.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_PACKAGEDFIRMWAREINFO)))
             {
                 packagedFi.result = ZALRARIO_RESULT.TIMEOUT;
             }

@@ -21,7 +21,7 @@ namespace IXVEVO
             FirmwareInfo fi;
 
             Task<FirmwareInfo> t = Task.Run(() => FirmwareInstallDLL.Install(option));
-            if (t.Wait(TimeSpan.FromMinutes(10)))
+            if (t.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALL)))
             {
                 fi = t.Result;
             }
@@ -43,7 +43,7 @@ namespace IXVEVO
             FirmwareInfo fi;
 
             Task<FirmwareInfo> t = Task.Run(() => FirmwareInstallDLL.InstalledFirmwareInfo(option));
-            if (t.Wait(TimeSpan.FromMinutes(5)))
+            if (t.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_INSTALLEDFIRMWAREINFO)))
             {
                 fi = t.Result;
             }
@@ -65,7 +65,7 @@ namespace IXVEVO
             FirmwareInfo fi;
 
             Task<FirmwareInfo> t = Task.Run(() => FirmwareInstallDLL.PackagedFirmwareInfo(option));
-            if (t.Wait(TimeSpan.FromMinutes(2)))
+            if (t.Wait(TimeSpan.FromMinutes(TIMEOUT_MINUTES_PACKAGEDFIRMWAREINFO)))
             {
                 fi = t.Result;
             }

@@ -44,7 +44,7 @@ namespace IXVEVO
                 try
                 {
                     Global.Log.Verbose("Attempting to load as C#");
-                    AssemblyName an = AssemblyName.GetAssemblyName(dll.Path);
+                    AssemblyName.GetAssemblyName(dll.Path);
                     if (!this.LoadCSharpDll(dll))
                     {
                         error = true;
@@ -113,7 +113,7 @@ namespace IXVEVO
                             }
                             Global.Log.Verbose("Loading interface {0} from {1}", cls.Name, dll.Path);
                             var fis = Activator.CreateInstance(cls) as IFirmwareInstall;
-                            this.FirmwareCollection.Add(new IXVEVO.FirmwareCSharp(fis, dll.Version, dll.Optional, dll.DisplayName, dll.ShutdownUpdate));
+                            this.FirmwareCollection.Add(new FirmwareCSharp(fis, dll.Version, dll.Optional, dll.DisplayName, dll.ShutdownUpdate));
                             this.haveStage = false;
                             break;
                         }
@@ -127,7 +127,7 @@ namespace IXVEVO
                             }
                             Global.Log.Verbose("Loading interface {0} from {1}", cls.Name, dll.Path);
                             var fis = Activator.CreateInstance(cls) as IFirmwareInstall20;
-                            this.FirmwareCollection.Add(new IXVEVO.FirmwareCSharp20(fis, dll.Version, dll.Optional, dll.DisplayName, dll.ShutdownUpdate));
+                            this.FirmwareCollection.Add(new FirmwareCSharp20(fis, dll.Version, dll.Optional, dll.DisplayName, dll.ShutdownUpdate));
                             break;
                         }
                         else if (e.Name.Equals("IFirmwareInstall22"))
@@ -140,7 +140,7 @@ namespace IXVEVO
                             }
                             Global.Log.Verbose("Loading interface {0} from {1}", cls.Name, dll.Path);
                             var fis = Activator.CreateInstance(cls) as IFirmwareInstall22;
-                            this.FirmwareCollection.Add(new IXVEVO.FirmwareCSharp22(fis, dll.Version, dll.Optional, dll.DisplayName, dll.ShutdownUpdate, pnpDeviceID: dll.PNPDeviceID));
+                            this.FirmwareCollection.Add(new FirmwareCSharp22(fis, dll.Version, dll.Optional, dll.DisplayName, dll.ShutdownUpdate, pnpDeviceID: dll.PNPDeviceID));
                             break;
                         }
                     }

@@ -3,7 +3,6 @@ using NORSAVEX.Model;
 using NORSAVEX.Presentation;
 using NORSAVEX.Utility;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -58,9 +57,9 @@ namespace NORSAVEX.ViewModel
       get => _customerMessage;
       private set
       {
-        if (!(value != _customerMessage))
+        if (value == _customerMessage)
           return;
-        _customerMessage = string.IsNullOrEmpty(value) ? (string) null : value;
+        _customerMessage = string.IsNullOrEmpty(value) ? null : value;
         NotifyPropertyChanged();
       }
     }
@@ -194,7 +193,7 @@ namespace NORSAVEX.ViewModel
         glResult = await func.RetryOnFaultAsync<Version, int, FirmwareResult>(this._rawData.Version, this._rawData.PackageVersionTimeout, this.RetryCount, this.RetryDelayTime, this.DllName, nameof (GetPackagedFirmwareInfoAsync));
         if (!glResult.IsSuccess)
           throw glResult.Exception;
-        this.FWVersion = !(glResult.Data.FWVersion?.IsValid ?? false) ? (FWVersion) null : glResult.Data.FWVersion;
+        this.FWVersion = !(glResult.Data.FWVersion?.IsValid ?? false) ? null : glResult.Data.FWVersion;
       }
       catch (Exception ex)
       {
@@ -221,7 +220,7 @@ namespace NORSAVEX.ViewModel
         glResult = await new Func<int, Task<GLResult<FirmwareResult>>>(this._control.GetInstalledFirmwareInfoAsync).RetryOnFaultAsync<int, FirmwareResult>(this._rawData.InstallVersionTimeout, this.RetryCount, this.RetryDelayTime, this.DllName, nameof (GetInstalledFirmwareInfoAsync));
         if (!glResult.IsSuccess)
           throw glResult.Exception;
-        this.InstalledFWVersion = !(glResult.Data.FWVersion?.IsValid ?? false) ? (FWVersion) null : glResult.Data.FWVersion;
+        this.InstalledFWVersion = !(glResult.Data.FWVersion?.IsValid ?? false) ? null : glResult.Data.FWVersion;
       }
       catch (Exception ex)
       {
@@ -252,7 +251,7 @@ namespace NORSAVEX.ViewModel
         if (!glResult.IsSuccess)
           throw glResult.Exception;
         this.Status = LanguageProvider.Current["Status_Queued"];
-        this.CustomerMessage = (string) null;
+        this.CustomerMessage = null;
       }
       catch (Exception ex)
       {
@@ -283,7 +282,7 @@ namespace NORSAVEX.ViewModel
           throw glResult.Exception;
         this.Status = LanguageProvider.Current["Installed"];
         this.InstalledFWVersion = glResult.Data.FWVersion;
-        this.CustomerMessage = (string) null;
+        this.CustomerMessage = null;
       }
       catch (Exception ex)
       {
@@ -301,7 +300,7 @@ namespace NORSAVEX.ViewModel
       if (!glResult.IsSuccess || this.FWVersion == null || this.InstalledFWVersion?.Version == this.FWVersion.Version)
         return glResult.IsSuccess;
       ToolErrorTracker.Current.AddError(UpdateCapacityExitCode.ERROR_FAILED, this._rawData.DisplayName);
-      this.Status = string.Format(LanguageProvider.Current["Error_UnexpectedVersion"], (object) this.FWVersion.Version);
+      this.Status = string.Format(LanguageProvider.Current["Error_UnexpectedVersion"], this.FWVersion.Version);
       this.TaskStatus = TaskStatus.Error;
       this.SetTaskError(FirmwareAction.Install, true);
       return false;
@@ -315,24 +314,23 @@ namespace NORSAVEX.ViewModel
     {
       if (this._rawData.PostDelay <= 0)
         return;
-      int millisecondsDelay = this._rawData.PostDelay * 1000;
-      await Task.Delay(millisecondsDelay).ConfigureAwait(false);
+      await Task.Delay(this._rawData.PostDelay * 1000).ConfigureAwait(false);
     }
 
     internal async Task ResetMasterAsync() => await (this._resetMasterFunc == null ? Task.CompletedTask : this._resetMasterFunc(this._rawData.SwitchMaster, this._rawData.SwitchDownPort));
 
     private void RestStatusEntity()
     {
-      FirmwareAction[] action = Enumerable.ToArray<FirmwareAction>(Enumerable.OfType<FirmwareAction>((IEnumerable) Enum.GetValues(typeof (FirmwareAction))));
-      this._statusDetail = new DeviceStatusEntity(action);
+      FirmwareAction[] actions = Enum.GetValues(typeof(FirmwareAction)).OfType<FirmwareAction>().ToArray();
+      this._statusDetail = new DeviceStatusEntity(actions);
     }
 
     private void ResetFirmwareStatus()
     {
-      this.FWVersion = (FWVersion) null;
-      this.InstalledFWVersion = (FWVersion) null;
-      this.Status = (string) null;
-      this.CustomerMessage = (string) null;
+      this.FWVersion = null;
+      this.InstalledFWVersion = null;
+      this.Status = null;
+      this.CustomerMessage = null;
       this.VersionState = UpdateState.FILEERROR;
       this.TaskStatus = TaskStatus.Normal;
       this._isFinalized = false;
@@ -348,9 +346,9 @@ namespace NORSAVEX.ViewModel
         GLResult<InstID> instId = this._getInstIDFunc(this._rawData.PortLocation);
         if (!instId.IsSuccess)
           throw instId.Exception;
-        GLResult<bool> idWithCancellation = this._control.SetInstID(instId.Data.value, CancellationToken.None);
-        if (!idWithCancellation.IsSuccess)
-          throw idWithCancellation.Exception;
+        GLResult<bool> instIdSet = this._control.SetInstID(instId.Data.value, CancellationToken.None);
+        if (!instIdSet.IsSuccess)
+          throw instIdSet.Exception;
         glResult = new GLResult<bool>(true);
       }
       catch (Exception ex)
@@ -418,54 +416,54 @@ namespace NORSAVEX.ViewModel
       }
       if (!installed.IsValid || !@new.IsValid || @new.CompareTo(configVersion) == 0)
         return;
-      this.Status = string.Format(LanguageProvider.Current["Error_UnexpectedVersion"], (object) this._rawData.Version);
+      this.Status = string.Format(LanguageProvider.Current["Error_UnexpectedVersion"], this._rawData.Version);
       this.TaskStatus = TaskStatus.Warming;
     }
 
     private string GetStatusMessage(ZALRARIO_RESULT result, [CallerMemberName] string methodName = "", [CallerFilePath] string sourceFilePath = "")
     {
-      string str = string.Empty;
+      string message = string.Empty;
       UpdateCapacityExitCode exitCode;
       switch (result)
       {
         case ZALRARIO_RESULT.ZALRARIO_RESULT_FAILED:
           exitCode = UpdateCapacityExitCode.ERROR_CANNOT_CONNECT_DEVICE;
-          str = LanguageProvider.Current["Error_ReadInstalled_Failed"];
+          message = LanguageProvider.Current["Error_ReadInstalled_Failed"];
           break;
         case ZALRARIO_RESULT.ZALRARIO_RESULT_DEVICE_DRIVER_MISSING:
           exitCode = UpdateCapacityExitCode.ERROR_FAILED;
-          str = LanguageProvider.Current["Error_DriverMissing"];
+          message = LanguageProvider.Current["Error_DriverMissing"];
           break;
         case ZALRARIO_RESULT.ZALRARIO_RESULT_DEVICE_DRIVER_OUT_OF_DATE:
           exitCode = UpdateCapacityExitCode.OUTOFDATE_PACKAGE;
-          str = LanguageProvider.Current["Error_DriverOutOfDate"];
+          message = LanguageProvider.Current["Error_DriverOutOfDate"];
           break;
         case ZALRARIO_RESULT.ZALRARIO_RESULT_VERSION_UNAVAILABLE:
           exitCode = UpdateCapacityExitCode.ERROR_FAILED;
-          str = LanguageProvider.Current["Error_UnexpectedVersion"];
+          message = LanguageProvider.Current["Error_UnexpectedVersion"];
           break;
         case ZALRARIO_RESULT.ZALRARIO_RESULT_PACKAGED_FIRMWARE_MISSING:
           exitCode = UpdateCapacityExitCode.ERROR_FAILED;
-          str = LanguageProvider.Current["Error_ReadPackaged_FirmwareMissing"];
+          message = LanguageProvider.Current["Error_ReadPackaged_FirmwareMissing"];
           break;
         case ZALRARIO_RESULT.ZALRARIO_RESULT_DEVICE_NOT_CONNECTED:
           exitCode = UpdateCapacityExitCode.ERROR_CANNOT_CONNECT_DEVICE;
-          str = LanguageProvider.Current["Error_NotConnected"];
+          message = LanguageProvider.Current["Error_NotConnected"];
           break;
         case ZALRARIO_RESULT.ZALRARIO_RESULT_TIMEOUT:
           exitCode = UpdateCapacityExitCode.ERROR_FAILED;
-          str = LanguageProvider.Current["Error_Timeout"];
+          message = LanguageProvider.Current["Error_Timeout"];
           break;
         case ZALRARIO_RESULT.ZALRARIO_RESULT_PREREQUISITE_NEEDED:
           exitCode = UpdateCapacityExitCode.ERROR_FAILED;
-          str = LanguageProvider.Current["Error_ReadInstalled_Prereq"];
+          message = LanguageProvider.Current["Error_ReadInstalled_Prereq"];
           break;
         default:
           exitCode = UpdateCapacityExitCode.ERROR_SUCCESS;
           break;
       }
       ToolErrorTracker.Current.AddError(exitCode, this._rawData.DisplayName, methodName, sourceFilePath);
-      return str;
+      return message;
     }
 
     private void SetTaskError(FirmwareAction action, bool isError)

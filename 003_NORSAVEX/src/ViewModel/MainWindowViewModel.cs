@@ -413,10 +413,10 @@ namespace NORSAVEX.ViewModel
             _hub = new HubDeviceViewModel();
             _fwUpdater = new FWUpdateMainVieweModel();
 
-            ExitCommand = new RelayCommand(new Action<object>(OnCommandExit), new Predicate<object>(CanExecuteExit));
-            InstallCommand = new RelayCommand(new Action<object>(OnCommandInstall), new Predicate<object>(CanExecuteInstall));
-            SelectForceInstallCommand = new RelayCommand(new Action<object>(OnCommandSelectForceInstall), new Predicate<object>(CanExecuteSelectForceInstall));
-            UpdatePackageVersionCommand = new RelayCommand(new Action<object>(OnCommandUpdatePackageVersion), new Predicate<object>(CanExecuteUpdatePackageVersion));
+            ExitCommand = new RelayCommand(OnCommandExit, CanExecuteExit);
+            InstallCommand = new RelayCommand(OnCommandInstall, CanExecuteInstall);
+            SelectForceInstallCommand = new RelayCommand(OnCommandSelectForceInstall, CanExecuteSelectForceInstall);
+            UpdatePackageVersionCommand = new RelayCommand(OnCommandUpdatePackageVersion, CanExecuteUpdatePackageVersion);
         }
 
         /// <summary>
@@ -427,10 +427,10 @@ namespace NORSAVEX.ViewModel
         public MainWindowViewModel(HubDeviceCore deviceCore, ParameterInfo info)
         {
             #region Verify Input Parameters
-            ExitCommand = new RelayCommand(new Action<object>(OnCommandExit), new Predicate<object>(CanExecuteExit));
-            InstallCommand = new RelayCommand(new Action<object>(OnCommandInstall), new Predicate<object>(CanExecuteInstall));
-            SelectForceInstallCommand = new RelayCommand(new Action<object>(OnCommandSelectForceInstall), new Predicate<object>(CanExecuteSelectForceInstall));
-            UpdatePackageVersionCommand = new RelayCommand(new Action<object>(OnCommandUpdatePackageVersion), new Predicate<object>(CanExecuteUpdatePackageVersion));
+            ExitCommand = new RelayCommand(OnCommandExit, CanExecuteExit);
+            InstallCommand = new RelayCommand(OnCommandInstall, CanExecuteInstall);
+            SelectForceInstallCommand = new RelayCommand(OnCommandSelectForceInstall, CanExecuteSelectForceInstall);
+            UpdatePackageVersionCommand = new RelayCommand(OnCommandUpdatePackageVersion, CanExecuteUpdatePackageVersion);
 
             if (deviceCore == null)
                 throw new ArgumentNullException("deviceCore", "The device core cannot be null.");

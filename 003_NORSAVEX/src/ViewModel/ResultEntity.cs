@@ -14,6 +14,6 @@ namespace NORSAVEX.ViewModel
 
     public static ResultEntity Create(string error) => new ResultEntity(false, error);
 
-    public static ResultEntity Create() => new ResultEntity(true, (string) null);
+    public static ResultEntity Create() => new ResultEntity(true, null);
   }
 }

@@ -108,14 +108,14 @@ namespace NORSAVEX.Utility
             // ZALRARIO_RESULT enum. The nested Version object goes through the private overload below.
             if (IsValid &&
                 AssemblyExtension.TryGetValue<string>(this._firmwareInfoType, instance, "Name", out var name) &&
-                AssemblyExtension.TryGetValue<object>(this._firmwareInfoType, instance, "Result", out var hpResult1) &&
-                AssemblyExtension.TryGetEnumValue(hpResult1, out ZALRARIO_RESULT hpResult2) &&
-                AssemblyExtension.TryGetValue<object>(this._firmwareInfoType, instance, "Version", out var version1) &&
-                TryConverterFrom(version1, out FWVersion version2) &&
+                AssemblyExtension.TryGetValue<object>(this._firmwareInfoType, instance, "Result", out var resultValue) &&
+                AssemblyExtension.TryGetEnumValue(resultValue, out ZALRARIO_RESULT hpResult) &&
+                AssemblyExtension.TryGetValue<object>(this._firmwareInfoType, instance, "Version", out var versionValue) &&
+                TryConverterFrom(versionValue, out FWVersion version) &&
                 AssemblyExtension.TryGetValue<DateTime>(this._firmwareInfoType, instance, "Date", out var date) &&
                 AssemblyExtension.TryGetValue<string>(this._firmwareInfoType, instance, "ErrorMsg", out var errorMsg))
             {
-                result = new FirmwareResult(name, hpResult2, version2, date, errorMsg, hpResult2);
+                result = new FirmwareResult(name, hpResult, version, date, errorMsg, hpResult);
                 return true;
             }
             result = FirmwareResult.Empty;

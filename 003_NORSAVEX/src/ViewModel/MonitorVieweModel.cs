@@ -457,8 +457,7 @@ namespace NORSAVEX.ViewModel
             int count = 1;
             if (DisableStageOption)
             {
-                var u = await HandleUpdate(forceInstall, isBreakOff);
-                return u;
+                return await HandleUpdate(forceInstall, isBreakOff);
             }
             else
             {

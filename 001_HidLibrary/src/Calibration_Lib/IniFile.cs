@@ -28,8 +28,8 @@ namespace Calibration_Lib
 
         public void IniWriteValue(string Section, string Key, string Value)
         {
-            long OpStation = WritePrivateProfileString(Section, Key, Value, this.path);
-            if (OpStation == 0)
+            long written = WritePrivateProfileString(Section, Key, Value, this.path);
+            if (written == 0)
                 new Error<ErrorCode>(ErrorCode.WriteError, "Failed To Write:" + Section + ":" + Key + ":" + Value);
         }
         

@@ -7,7 +7,6 @@ using CommandLine.Text;
 using Calibration_Lib;
 using System.Diagnostics;
 using System.Windows.Threading;
-using System.Linq;
 
 
 
@@ -32,10 +31,10 @@ namespace CalibrationTool
 
             try
             {
-                var myId = Process.GetCurrentProcess();  //current process
-                var pp = ProcessExtensions.Parent(myId);// parent process
+                var currentProcess = Process.GetCurrentProcess();  //current process
+                var parentProcess = ProcessExtensions.Parent(currentProcess);// parent process
 
-                g_type = pp.ProcessName;
+                g_type = parentProcess.ProcessName;
             }
             catch (Exception e)
             {

@@ -185,7 +185,7 @@ namespace NORSAVEX.ViewModel
 
     public async Task<bool> GetPackagedFirmwareInfoAsync()
     {
-      Func<Version, int, Task<GLResult<FirmwareResult>>> func = new Func<Version, int, Task<GLResult<FirmwareResult>>>(this._control.GetPackagedFirmwareInfoAsync);
+      Func<Version, int, Task<GLResult<FirmwareResult>>> func = this._control.GetPackagedFirmwareInfoAsync;
       this.Status = LanguageProvider.Current["Status_ReadingPackaged"];
       GLResult<FirmwareResult> glResult;
       try
@@ -245,7 +245,7 @@ namespace NORSAVEX.ViewModel
       try
       {
         bool forceInstall = isForceInstalled | this._rawData.ForceUpdate | this.GUIForceUpdate;
-        Func<bool, int, Task<GLResult<FirmwareResult>>> func = new Func<bool, int, Task<GLResult<FirmwareResult>>>(this._control.StageAsync);
+        Func<bool, int, Task<GLResult<FirmwareResult>>> func = this._control.StageAsync;
         this.Status = LanguageProvider.Current["Status_Installing"];
         glResult = await func.RetryOnFaultAsync<bool, int, FirmwareResult>(forceInstall, this._rawData.InstallTimeout, this.RetryCount, this.RetryDelayTime, this.DllName, nameof (StageAsync));
         if (!glResult.IsSuccess)
@@ -275,7 +275,7 @@ namespace NORSAVEX.ViewModel
       try
       {
         bool forceInstall = isForceInstalled | this._rawData.ForceUpdate | this.GUIForceUpdate;
-        Func<bool, int, Task<GLResult<FirmwareResult>>> func = new Func<bool, int, Task<GLResult<FirmwareResult>>>(this._control.InstallAsync);
+        Func<bool, int, Task<GLResult<FirmwareResult>>> func = this._control.InstallAsync;
         this.Status = LanguageProvider.Current["Status_Installing"];
         glResult = await func.RetryOnFaultAsync<bool, int, FirmwareResult>(forceInstall, this._rawData.InstallTimeout, this.RetryCount, this.RetryDelayTime, this.DllName, nameof (InstallAsync));
         if (!glResult.IsSuccess)

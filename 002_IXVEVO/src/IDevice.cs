@@ -649,10 +649,10 @@ namespace IXVEVO
                 Global.Log.TraceOut("True");
                 return true;
             }
-            ZALRARIO_CHASSIS_TYPE hps = new ZALRARIO_CHASSIS_TYPE();
-            hps.size = (UIntPtr)Marshal.SizeOf(typeof(ZALRARIO_CHASSIS_TYPE));
-            hps.chassistype = chassistype;
-            int result = DeviceSetChassisType(ref hps);
+            ZALRARIO_CHASSIS_TYPE hct = new ZALRARIO_CHASSIS_TYPE();
+            hct.size = (UIntPtr)Marshal.SizeOf(typeof(ZALRARIO_CHASSIS_TYPE));
+            hct.chassistype = chassistype;
+            int result = DeviceSetChassisType(ref hct);
             if (result != 0)
             {
                 Global.Log.Error("SetChassisType call failed");
@@ -689,9 +689,9 @@ namespace IXVEVO
                 Global.Log.TraceOut("True");
                 return true;
             }
-            ZALRARIO_CHASSIS_TYPE hps = new ZALRARIO_CHASSIS_TYPE();
-            hps.size = (UIntPtr)Marshal.SizeOf(typeof(ZALRARIO_CHASSIS_TYPE));
-            int result = DeviceGetChassisType(ref hps);
+            ZALRARIO_CHASSIS_TYPE hct = new ZALRARIO_CHASSIS_TYPE();
+            hct.size = (UIntPtr)Marshal.SizeOf(typeof(ZALRARIO_CHASSIS_TYPE));
+            int result = DeviceGetChassisType(ref hct);
             if (result != 0)
             {
                 Global.Log.Error("GetChassisType call failed");
@@ -701,7 +701,7 @@ namespace IXVEVO
             }
             // chassistype is written only after a zero return, so on failure the caller's ref
             // variable keeps its original value.
-            chassistype = hps.chassistype;
+            chassistype = hct.chassistype;
             Global.Log.TraceOut("True");
             return true;
         }

@@ -94,6 +94,14 @@ namespace Calibration_Lib
             }
         }
 
+        /// <summary>A class or struct is written field by field; strings, decimals, dates, enums
+        /// and primitives are written as one value.</summary>
+        private static bool IsWrittenByFields(Type type)
+        {
+            return (type.IsClass || (type.IsValueType && !type.IsEnum && !type.IsPrimitive))
+                && type != typeof(string) && type != typeof(decimal) && type != typeof(DateTime);
+        }
+
         public void addHeading<T>(T data, bool start = true, bool newLine = true, string preTag ="", string postTag ="")
         {
             if (data == null) return;
@@ -118,8 +126,7 @@ namespace Calibration_Lib
                                     foreach (var subItem in arr)
                                     {
                                         Type subItemType = subItem == null ? field.FieldType.GetElementType() : subItem.GetType();
-                                        if ((subItemType.IsClass || (subItemType.IsValueType && !subItemType.IsEnum && !subItemType.IsPrimitive))
-                                            && subItemType != typeof(string) && subItemType != typeof(decimal) && subItemType != typeof(DateTime))
+                                        if (IsWrittenByFields(subItemType))
                                         {
                                             Type datalogType = GetType();
 
@@ -165,8 +172,7 @@ namespace Calibration_Lib
                             }
 
                         }
-                        else if ((field.FieldType.IsClass || (field.FieldType.IsValueType && !field.FieldType.IsEnum && !field.FieldType.IsPrimitive))
-                            && field.FieldType != typeof(decimal) && field.FieldType != typeof(DateTime))
+                        else if (IsWrittenByFields(field.FieldType))
                         {
                             Type datalogType = GetType();
 
@@ -226,8 +232,7 @@ namespace Calibration_Lib
                                     foreach (var item in arr)
                                     {
                                         Type itemType = item == null ? field.FieldType.GetElementType() : item.GetType();
-                                        if ((itemType.IsClass || (itemType.IsValueType && !itemType.IsEnum && !itemType.IsPrimitive))
-                                            && itemType != typeof(string) && itemType != typeof(decimal) && itemType != typeof(DateTime))
+                                        if (IsWrittenByFields(itemType))
                                         {
                                             Type datalogType = GetType();
 
@@ -274,8 +279,7 @@ namespace Calibration_Lib
                             }
 
                         }
-                        else if ((field.FieldType.IsClass || (field.FieldType.IsValueType && !field.FieldType.IsEnum && !field.FieldType.IsPrimitive))
-                            && field.FieldType != typeof(decimal) && field.FieldType != typeof(DateTime))
+                        else if (IsWrittenByFields(field.FieldType))
                         {
                             Type datalogType = GetType();
 
